@@ -1,0 +1,10 @@
+namespace GarreTra.Commands
+{
+    public enum CommandType
+    {
+        ReturnToBase,
+        PauseScript,
+        ManualMode,
+        EdgingMode,
+    }
+}

@@ -1,0 +1,7 @@
+namespace GarreTra.Commands
+{
+    public interface ICanExecuteCommand
+    {
+        bool CanExecute(object receiver);
+    }
+}

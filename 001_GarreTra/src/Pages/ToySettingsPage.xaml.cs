@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace GarreTra.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ToySettingsPage : ContentPage
+    {
+        private readonly IReadOnlyList<User.ISettingContainer> settings;
+
+        /// <summary>
+        /// The list is held by reference, not copied, so Submit saves whatever items it contains at
+        /// click time.
+        /// </summary>
+        public ToySettingsPage(string title, IReadOnlyList<User.ISettingContainer> settings)
+        {
+            this.settings = settings;
+
+            // InitializeComponent must run before Header and List are used, since the XAML creates
+            // them.
+            InitializeComponent();
+
+            Title = title;
+            Header.Text = title;
+            List.ItemsSource = settings;
+        }
+
+        void Submit_Clicked(object sender, EventArgs e)
+        {
+            foreach (var setting in settings)
+            {
+                setting.SaveValue();
+            }
+            // Navigation happens only after every setting has saved; an exception from SaveValue
+            // stops it.
+            App.Current.NavigateToMainPage();
+        }
+    }
+}

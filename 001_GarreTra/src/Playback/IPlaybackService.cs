@@ -1,0 +1,14 @@
+namespace GarreTra.Playback
+{
+    public enum ExecutionContext
+    {
+        None,
+        Main,
+        Background,
+    }
+    
+    public interface IPlaybackService
+    {
+        void SetContext(ExecutionContext target);
+    }
+}

@@ -1,0 +1,9 @@
+namespace GarreTra.Toys.Platforms.Handy
+{
+    public enum HandyState
+    {
+        Disconnected,
+        Connecting,
+        Connected,
+    }
+}

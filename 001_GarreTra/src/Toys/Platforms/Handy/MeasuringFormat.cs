@@ -1,0 +1,8 @@
+namespace GarreTra.Toys.Platforms.Handy
+{
+    public enum MeasuringFormat
+    {
+        Millimeters,
+        Percents,
+    }
+}

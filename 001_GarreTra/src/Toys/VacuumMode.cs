@@ -1,0 +1,8 @@
+namespace GarreTra.Toys
+{
+    public enum VacuumMode
+    {
+        OnUpStroke,
+        OnDownStroke
+    }
+}

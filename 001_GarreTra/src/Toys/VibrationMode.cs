@@ -1,0 +1,9 @@
+namespace GarreTra.Toys
+{
+    public enum VibrationMode
+    {
+        Position,
+        PositionInverse,
+        Speed
+    }
+}

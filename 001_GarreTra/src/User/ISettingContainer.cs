@@ -1,0 +1,11 @@
+namespace GarreTra.User
+{
+
+    public interface ISettingContainer
+    {
+        string Id { get; }
+        string Name { get; }
+        string Description { get; }
+        void SaveValue();
+    }
+}

@@ -1,0 +1,8 @@
+namespace GarreTra.User
+{
+
+    public interface ISingleValueSetting<out TValue> : ISettingContainer
+    {
+        TValue Value { get; }
+    }
+}

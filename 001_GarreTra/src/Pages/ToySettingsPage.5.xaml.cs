@@ -1,5 +1,5 @@
 namespace GarreTra.Pages {
-    using System.Collections.Generic;
+    using global::System.Collections.Generic;
     using Xamarin.Forms;
 
     public partial class ToySettingsPage : ContentPage {

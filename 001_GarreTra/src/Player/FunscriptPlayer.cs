@@ -24,9 +24,9 @@ namespace GarreTra.Player
 
         private readonly ContinuousTask strokerLoop;
         private readonly ContinuousTask vibratorLoop;
-        private readonly System.Collections.Generic.IEnumerable<IVibratingToy> vibrators;
-        private readonly System.Collections.Generic.IEnumerable<IStrokingToy> strokers;
-        private readonly System.Collections.Generic.IEnumerable<IRotatingToy> rotators;
+        private readonly global::System.Collections.Generic.IEnumerable<IVibratingToy> vibrators;
+        private readonly global::System.Collections.Generic.IEnumerable<IStrokingToy> strokers;
+        private readonly global::System.Collections.Generic.IEnumerable<IRotatingToy> rotators;
 
         private bool isEdgingEnabled;
         private TimedPositionDelta? lastMove;

@@ -11,7 +11,7 @@ namespace GarreTra.Toys
     /// </summary>
     public sealed class SpeedLookupTable
     {
-        public SpeedLookupTable(IEnumerable<(TimeSpan, double)> values)
+        public SpeedLookupTable(params (TimeSpan, double)[] values)
         {
             // Sorted by time; the input must not be empty, because First and Last would throw.
             Values = values.OrderBy(x => x.Item1).ToArray();

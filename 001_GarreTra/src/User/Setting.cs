@@ -161,8 +161,8 @@ namespace GarreTra.User
         public int Min { get; }
         public int Max { get; }
 
-        public RangeIntegerSetting(string id, string name, string description, int defaultValue, int min, int max)
-            : base(id, name, description, defaultValue)
+        public RangeIntegerSetting(string key, string displayName, string description, int value, int min, int max)
+            : base(key, displayName, description, value)
         {
             Min = min;
             Max = max;
@@ -192,8 +192,8 @@ namespace GarreTra.User
         public double Min { get; }
         public double Max { get; }
 
-        public RangeDoubleSetting(string id, string name, string description, double defaultValue, double min, double max)
-            : base(id, name, description, defaultValue)
+        public RangeDoubleSetting(string key, string displayName, string description, double value, double min, double max)
+            : base(key, displayName, description, value)
         {
             Min = min;
             Max = max;
@@ -306,8 +306,8 @@ namespace GarreTra.User
     public sealed class EnumSetting<TEnum> : SingleValueSetting<TEnum>, IEnumSetting
         where TEnum : struct
     {
-        public EnumSetting(string id, string name, string description, TEnum defaultValue)
-            : base(id, name, description, defaultValue)
+        public EnumSetting(string key, string displayName, string description, TEnum value)
+            : base(key, displayName, description, value)
         {
             OptionList = Enum.GetValues(typeof(TEnum));
         }

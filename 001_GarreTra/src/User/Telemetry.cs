@@ -74,7 +74,7 @@ namespace GarreTra.User
                     deviceConnectedTimeLog.Remove(toy);
                     // Invariant culture keeps the decimal separator as a point, for example
                     // "12.5", whatever the device locale.
-                    var diff = DateTime.UtcNow.Subtract(connectTime).TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                    var diff = DateTime.UtcNow.Subtract(connectTime).TotalSeconds.ToString(global::System.Globalization.CultureInfo.InvariantCulture);
                     analytics.SendEvent("Device", "ConnectionTimeInS", diff);
                 }
             }

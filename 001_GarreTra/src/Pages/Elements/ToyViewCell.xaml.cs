@@ -82,7 +82,7 @@ namespace GarreTra.Pages.Elements
 				// An empty property name matches no case, so this call changes nothing on the
 				// graph.
 				this.PropertyUpdateHandler(this.toy,
-					new System.ComponentModel.PropertyChangedEventArgs(string.Empty));
+					new global::System.ComponentModel.PropertyChangedEventArgs(string.Empty));
 			}
 			else
 			{
@@ -92,7 +92,7 @@ namespace GarreTra.Pages.Elements
 			}
 		}
 
-		private void PropertyUpdateHandler(object sender, System.ComponentModel.PropertyChangedEventArgs args)
+		private void PropertyUpdateHandler(object sender, global::System.ComponentModel.PropertyChangedEventArgs args)
 		{
 			try
 			{

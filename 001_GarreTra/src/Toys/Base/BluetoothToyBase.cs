@@ -7,12 +7,12 @@ namespace GarreTra.Toys.Base
 {
     public abstract class BluetoothToyBase : BasicBluetoothToyBase
     {
-        protected BluetoothToyBase(string name, string displayName, Guid serviceGuid, Guid writeGuid)
+        protected BluetoothToyBase(string name, string displayName, Guid serviceGuid, Guid mainCharacteristicGuid)
         {
             Name = name;
             DisplayName = displayName;
             ServiceGuid = serviceGuid;
-            WriteGuid = writeGuid;
+            WriteGuid = mainCharacteristicGuid;
         }
 
         public override string Name { get; }

@@ -17,15 +17,15 @@ namespace GarreTra.Toys.Base
             string name,
             string displayName,
             Guid serviceGuid,
-            Guid writeGuid,
+            Guid mainCharacteristicGuid,
             (int Min, int Max) positionRange,
             (int Min, int Max) speedRange,
-            bool isInverted = false) :
-            base(name, displayName, serviceGuid, writeGuid)
+            bool canVibrate = false) :
+            base(name, displayName, serviceGuid, mainCharacteristicGuid)
         {
             PositionRange = positionRange;
             SpeedRange = speedRange;
-            IsInverted = isInverted;
+            IsInverted = canVibrate;
 
             UserRange = new LowerUpperDoubleSetting(GetType().Name + ".UserRange", "Stroking Range",
                 "Changes the targeted stroking range.", 0d, 1d);

@@ -1,0 +1,47 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using GarreTra.Toys.Contracts;
+using Plugin.BLE;
+using Xunit;
+
+// The Bluetooth stand-in and Preferences are process-wide: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GarreTra.Tests
+{
+    internal static class TestSupport
+    {
+        /// <summary>Waits until the condition holds; fails the test after the timeout.</summary>
+        public static async Task Eventually(Func<bool> condition, string what, int timeoutMs = 5000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeoutMs)
+                    throw new TimeoutException("Timed out waiting for " + what);
+                await Task.Delay(20);
+            }
+        }
+
+        /// <summary>Connects a toy straight to a new simulated peripheral of that name.</summary>
+        public static async Task<(T Toy, SimulatedDevice Device)> ConnectAsync<T>(string name, params Guid[] services)
+            where T : IBluetoothToy, new()
+        {
+            var device = BleSimulator.AddPeripheral(name, services);
+            var toy = new T();
+            await toy.ConnectAsync(device, CancellationToken.None);
+            return (toy, device);
+        }
+
+        public static async Task ReleaseAsync(IBluetoothToy toy, SimulatedDevice device)
+        {
+            await toy.DisconnectAsync();
+            BleSimulator.RemovePeripheral(device);
+        }
+
+        public static string Hex(byte[] data) => string.Join(" ", data.Select(b => b.ToString("X2")));
+    }
+}

@@ -7,6 +7,7 @@ using GarreTra.Toys.Platforms;
 using GarreTra.User;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
+using Xamarin.Essentials;
 using Xunit;
 using static GarreTra.Tests.TestSupport;
 
@@ -83,12 +84,13 @@ namespace GarreTra.Tests
         [Fact]
         public async Task Piston_moves_map_into_the_user_range_and_invert_where_the_toy_is_inverted()
         {
+            // The saved stroking range, as the settings page stores it.
+            Preferences.Set("KiirooKeon.UserRange.Lower", 0.2);
+            Preferences.Set("KiirooKeon.UserRange.Upper", 0.6);
             var (keon, keonDevice) = await ConnectAsync<KiirooKeon>("KEON");
             var (onyx, onyxDevice) = await ConnectAsync<KiirooOnyx2Plus>("Onyx+");
             try
             {
-                keon.UserRange.LowerValue = 0.2;
-                keon.UserRange.UpperValue = 0.6;
                 // 0..1 becomes 0.2..0.6: a distance of 0.4 in 112 ms is 280 ms per stroke, full speed.
                 await keon.BeginMoveAsync(Move(0, 0, 112, 1), 1);
                 Assert.Equal("03 00 64 3C", Hex(keonDevice.Writes.Last().Data));
@@ -99,6 +101,8 @@ namespace GarreTra.Tests
             }
             finally
             {
+                Preferences.Remove("KiirooKeon.UserRange.Lower");
+                Preferences.Remove("KiirooKeon.UserRange.Upper");
                 await ReleaseAsync(keon, keonDevice);
                 await ReleaseAsync(onyx, onyxDevice);
             }

@@ -121,7 +121,7 @@ namespace GarreTra.Player
                 return;
             }
 
-            if (connectionTime > udpSendInterval)
+            if (stopwatch.Elapsed - lastSendTime > udpSendInterval)
             {
                 try
 

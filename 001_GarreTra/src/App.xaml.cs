@@ -23,7 +23,6 @@ using GarreTra.User;
 #pragma warning disable CA1416
 namespace GarreTra
 {
-    [XamlFilePath("App.xaml")]
     public partial class App : Xamarin.Forms.Application
     {
         public const string VERSION = "2.0.6";
@@ -352,7 +351,7 @@ namespace GarreTra
                     ? $"https://development.player-portal.example/#/captcha/?redirect=/app/player/{HttpUtility.UrlEncode(uri.ToString())}"
                     : $"https://player-portal.example/#/captcha/?redirect=/app/player/{HttpUtility.UrlEncode(uri.ToString())}";
 
-                webPage.WebViewTokenHandling(url, token);
+                return webPage.WebViewTokenHandling(url, token);
             });
         }
 
@@ -361,7 +360,7 @@ namespace GarreTra
             try {
                 Current.NavigateToLoadingPage();
 
-                await session.Login(Session.LoginType.First, token);
+                await session.Login(Session.LoginType.First, token, null);
 
                 settings.ShowPlayer = true;
                 Current.NavigateToMainPage();

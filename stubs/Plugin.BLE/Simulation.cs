@@ -59,12 +59,18 @@ namespace Plugin.BLE
         /// Brings a peripheral with this advertised name into range (a running scan discovers it).
         /// serviceIds are the services it reports to GetServicesAsync besides those asked for by id.
         /// </summary>
-        public static SimulatedDevice AddPeripheral(string name, params Guid[] serviceIds)
+        public static SimulatedDevice AddPeripheral(string name, params Guid[] serviceIds) => Add(name, true, serviceIds);
+
+        /// <summary>A peripheral in range that does not advertise: no scan finds it, a direct connect reaches it.</summary>
+        public static SimulatedDevice AddSilentPeripheral(string name, params Guid[] serviceIds) => Add(name, false, serviceIds);
+
+        private static SimulatedDevice Add(string name, bool advertises, Guid[] serviceIds)
         {
             if (name == null)
                 throw new ArgumentNullException(nameof(name));
             var address = Interlocked.Increment(ref nextAddress);
             var device = new SimulatedDevice(new Guid($"00000000-0000-0000-0000-{address:x12}"), name, serviceIds ?? Array.Empty<Guid>());
+            device.Advertises = advertises;
             lock (peripherals)
                 peripherals.Add(device);
             Console.WriteLine($"[BLE] peripheral {name} ({device.Id}) in range");
@@ -149,7 +155,9 @@ namespace Plugin.BLE
             internal set => isPresent = value;
         }
 
-        internal bool IsAdvertising => IsPresent && State == DeviceState.Disconnected;
+        internal bool Advertises { get; set; } = true;
+
+        internal bool IsAdvertising => Advertises && IsPresent && State == DeviceState.Disconnected;
 
         /// <summary>The services made so far (declared or asked for), in the order made.</summary>
         public IReadOnlyList<SimulatedService> Services

@@ -28,8 +28,13 @@ namespace GarreTra.Tests
     /// <summary>
     /// Step 3: the player sources, the script player, the commands executer and the Handy controller.
     /// </summary>
+    [Collection(AppCollection.Name)]
     public sealed class PlaybackServicesTests
     {
+        private readonly AppFixture app;
+
+        public PlaybackServicesTests(AppFixture app) => this.app = app;
+
         // Strokes between 20 and 80 every 250 ms for 20 s.
         private static Funscript Script(string name) => Funscript.Deserialize(name,
             "{\"actions\":[" + string.Join(",", Enumerable.Range(0, 80).Select(i => $"{{\"at\":{i * 250},\"pos\":{(i % 2 == 0 ? 20 : 80)}}}")) + "]}");
@@ -97,49 +102,48 @@ namespace GarreTra.Tests
         [Fact]
         public async Task FunscriptPlayer_StrokesAConnectedToyAlongThePlayingScript_AndStopsTheToysOnPause()
         {
-            await using var toys = new ToyRig();
-            var web = new WebPlayerSource();
-            var player = new FunscriptPlayer(new ActivePlayerSource(new UnityPlayerSource(), web), toys.Container, toys.Settings);
-            var keon = await toys.ConnectAsync<KiirooKeon>("KEON");
-            var edge = await toys.ConnectAsync<LovenseEdge>("LVS-Edge01");
+            var web = app.Get<WebPlayerSource>();
+            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
+            var (edge, edgeDevice) = await app.ConnectAsync<LovenseEdge>("LVS-Edge01");
             try
             {
-                await player.StartAsync();
+                Assert.True(app.Get<FunscriptPlayer>().IsRunning);
                 web.SetFunscript(Script("page"));
                 web.OnStart();
                 // The page reports its time about ten times a second.
                 var clock = Stopwatch.StartNew();
-                while (keon.Writes.Count < 3 && clock.ElapsedMilliseconds < 5000)
+                while (keonDevice.Writes.Count < 3 && clock.ElapsedMilliseconds < 5000)
                 {
                     web.UpdateTime(clock.Elapsed.TotalSeconds.ToString(CultureInfo.InvariantCulture));
                     await Task.Delay(100);
                 }
 
                 // KEON commands are 03 00 speed position: the strokes go to the script's positions.
-                Assert.Equal(new byte[] { 20, 80 }, keon.Writes.Select(w => w.Data[3]).Distinct().OrderBy(p => p));
-                Assert.Contains(edge.Writes, w => Encoding.ASCII.GetString(w.Data) is var text && text.StartsWith("Vibrate:") && text != "Vibrate:0;");
+                Assert.Equal(new byte[] { 20, 80 }, keonDevice.Writes.Select(w => w.Data[3]).Distinct().OrderBy(p => p));
+                Assert.Contains(edgeDevice.Writes, w => Encoding.ASCII.GetString(w.Data) is var text && text.StartsWith("Vibrate:") && text != "Vibrate:0;");
 
                 web.OnStop();
-                await Eventually(() => Encoding.ASCII.GetString(edge.Writes.Last().Data) == "Vibrate:0;", "the vibrator stopped");
+                await Eventually(() => Encoding.ASCII.GetString(edgeDevice.Writes.Last().Data) == "Vibrate:0;", "the vibrator stopped");
             }
             finally
             {
-                await player.StopAsync();
+                web.Reset();
+                await AppFixture.ReleaseAsync(keon, keonDevice);
+                await AppFixture.ReleaseAsync(edge, edgeDevice);
             }
         }
 
         [Fact]
         public async Task CommandsExecuter_ActsOnEachChangedCommandOnly()
         {
-            await using var toys = new ToyRig();
-            var manual = new ManualPlayer(toys.Container, toys.Settings);
-            var script = new FunscriptPlayer(new ActivePlayerSource(new UnityPlayerSource(), new WebPlayerSource()), toys.Container, toys.Settings);
-            var executer = new CommandsExecuter(toys.Container, new PlaybackManager(manual, script));
-            var keon = await toys.ConnectAsync<KiirooKeon>("KEON");
+            var manual = app.Get<ManualPlayer>();
+            var script = app.Get<FunscriptPlayer>();
+            var executer = app.Get<CommandsExecuter>();
+            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
             try
             {
                 await executer.ExecuteAsync(new CommandsStatus { ReturnToBase = true });
-                Assert.Equal(new byte[] { 3, 0, 25, 0 }, keon.Writes.Last().Data);
+                Assert.Equal(new byte[] { 3, 0, 25, 0 }, keonDevice.Writes.Last().Data);
 
                 await executer.ExecuteAsync(new CommandsStatus { ManualMode = true, EdgingMode = true });
                 Assert.True(manual.IsRunning && !script.IsRunning);
@@ -161,29 +165,26 @@ namespace GarreTra.Tests
             }
             finally
             {
-                await manual.StopAsync();
-                await script.StopAsync();
+                await app.Get<PlaybackManager>().StartScriptPlayerAsync();
+                await AppFixture.ReleaseAsync(keon, keonDevice);
             }
         }
 
         [Fact]
         public async Task HandyDeviceController_TellsAKeyTheCloudDoesNotKnowAsNotConnected()
         {
-            await using var servers = await StubServers.StartAsync(log: TextWriter.Null);
-            var proxy = HttpClient.DefaultProxy;
-            var oldKey = Preferences.ContainsKey(nameof(Settings.HandyKey)) ? Preferences.Get(nameof(Settings.HandyKey), "") : null;
-            HttpClient.DefaultProxy = new WebProxy(servers.ProxyUri);
-            var settings = new Settings();
-            var handy = new HandyDeviceController(new ActivePlayerSource(new UnityPlayerSource(), new WebPlayerSource()), settings);
+            var settings = app.Get<Settings>();
+            var handy = app.Get<HandyDeviceController>();
             var told = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            handy.StateUpdate += (_, message) =>
+            EventHandler<string> onState = (_, message) =>
             {
                 if (message.Contains("not connected"))
                     told.TrySetResult(message);
             };
+            handy.StateUpdate += onState;
             try
             {
-                await handy.StartAsync();
+                settings.HandyEnabled = true;
                 settings.HandyKey = "no-such-key";
 
                 Assert.Contains("Device is not connected", await told.Task.WaitAsync(TimeSpan.FromSeconds(30)));
@@ -191,49 +192,8 @@ namespace GarreTra.Tests
             }
             finally
             {
-                await handy.StopAsync();
-                HttpClient.DefaultProxy = proxy;
-                if (oldKey is null)
-                    Preferences.Remove(nameof(Settings.HandyKey));
-                else
-                    Preferences.Set(nameof(Settings.HandyKey), oldKey);
-            }
-        }
-
-        /// <summary>
-        /// A toys container whose toys connect to peripherals added to the Bluetooth stand-in; on
-        /// dispose the toys are disposed, the peripherals removed and the adapter's settings restored.
-        /// </summary>
-        private sealed class ToyRig : IAsyncDisposable
-        {
-            private readonly int scanTimeout = CrossBluetoothLE.Current.Adapter.ScanTimeout;
-            private readonly Plugin.BLE.Abstractions.ScanMode scanMode = CrossBluetoothLE.Current.Adapter.ScanMode;
-            private readonly List<SimulatedDevice> peripherals = new();
-
-            public ToyRig()
-            {
-                Container = new ToysContainer(Settings);
-            }
-
-            public Settings Settings { get; } = new();
-
-            public ToysContainer Container { get; }
-
-            public async Task<SimulatedDevice> ConnectAsync<T>(string name) where T : IBluetoothToy
-            {
-                var device = BleSimulator.AddPeripheral(name);
-                peripherals.Add(device);
-                await Container.Toys.OfType<T>().Single().ConnectAsync(device, CancellationToken.None);
-                return device;
-            }
-
-            public async ValueTask DisposeAsync()
-            {
-                Container.Dispose();
-                await Eventually(() => peripherals.All(p => p.State == Plugin.BLE.Abstractions.DeviceState.Disconnected), "the toys disconnected");
-                peripherals.ForEach(p => BleSimulator.RemovePeripheral(p));
-                CrossBluetoothLE.Current.Adapter.ScanTimeout = scanTimeout;
-                CrossBluetoothLE.Current.Adapter.ScanMode = scanMode;
+                handy.StateUpdate -= onState;
+                settings.HandyKey = null;
             }
         }
     }

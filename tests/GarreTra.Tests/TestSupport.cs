@@ -26,11 +26,14 @@ namespace GarreTra.Tests
             }
         }
 
-        /// <summary>Connects a toy straight to a new simulated peripheral of that name.</summary>
+        /// <summary>
+        /// Connects a toy of the test's own straight to a new peripheral that does not advertise, so
+        /// that the app's toys never see it.
+        /// </summary>
         public static async Task<(T Toy, SimulatedDevice Device)> ConnectAsync<T>(string name, params Guid[] services)
             where T : IBluetoothToy, new()
         {
-            var device = BleSimulator.AddPeripheral(name, services);
+            var device = BleSimulator.AddSilentPeripheral(name, services);
             var toy = new T();
             await toy.ConnectAsync(device, CancellationToken.None);
             return (toy, device);
@@ -38,8 +41,8 @@ namespace GarreTra.Tests
 
         public static async Task ReleaseAsync(IBluetoothToy toy, SimulatedDevice device)
         {
-            await toy.DisconnectAsync();
             BleSimulator.RemovePeripheral(device);
+            await toy.DisconnectAsync();
         }
 
         public static string Hex(byte[] data) => string.Join(" ", data.Select(b => b.ToString("X2")));

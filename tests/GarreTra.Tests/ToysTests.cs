@@ -13,21 +13,23 @@ using static GarreTra.Tests.TestSupport;
 
 namespace GarreTra.Tests
 {
+    [Collection(AppCollection.Name)]
     public class ToysTests
     {
+        private readonly AppFixture app;
+
+        public ToysTests(AppFixture app) => this.app = app;
+
         [Fact]
         public async Task Container_scan_connects_an_advertised_keon_says_hello_and_refreshes_it()
         {
-            var keonDevice = BleSimulator.AddPeripheral("KEON");
-            var container = new ToysContainer(new Settings());
+            var settings = app.Get<Settings>();
+            var container = app.Get<ToysContainer>();
+            settings.DoHelloStrokes = true;
+            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
             try
             {
-                await container.StartAsync();
-                container.BeginScanning();
-
-                var keon = container.Toys.OfType<KiirooKeon>().Single();
                 await Eventually(() => keonDevice.Writes.Count >= 2, "the hello strokes");
-                Assert.Equal(DeviceState.Connected, keon.State);
                 Assert.Same(keon, container.Toys[0]);
                 // Up to the middle and back in 500 ms each: slowest table speed 17.
                 Assert.Equal(new[] { "03 00 11 32", "03 00 11 00" }, keonDevice.Writes.Select(w => Hex(w.Data)));
@@ -37,32 +39,24 @@ namespace GarreTra.Tests
             }
             finally
             {
-                await container.StopAsync();
-                container.Dispose();
-                BleSimulator.RemovePeripheral(keonDevice);
+                settings.DoHelloStrokes = false;
+                await AppFixture.ReleaseAsync(keon, keonDevice);
             }
         }
 
         [Fact]
         public async Task Manual_player_drives_connected_stroker_and_vibrator_until_stopped()
         {
-            var keonDevice = BleSimulator.AddPeripheral("KEON");
-            var edgeDevice = BleSimulator.AddPeripheral("LVS-Edge01");
-            var settings = new Settings();
-            var container = new ToysContainer(settings);
-            var player = new ManualPlayer(container, settings);
+            var player = app.Get<ManualPlayer>();
+            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
+            var (edge, edgeDevice) = await app.ConnectAsync<LovenseEdge>("LVS-Edge01");
             try
             {
-                await container.StartAsync();
-                container.BeginScanning();
-                await Eventually(() => keonDevice.Writes.Count >= 2 && edgeDevice.Writes.Count >= 2, "both toys' hello");
-                Assert.Equal("Vibrate:10;", Encoding.ASCII.GetString(edgeDevice.Writes[0].Data));
-
                 await player.StartAsync();
                 Assert.True(player.IsRunning);
                 // Second stroke: from the lower to the upper end of the range in one second.
                 await Eventually(() => keonDevice.Writes.Any(w => Hex(w.Data) == "03 00 11 64"), "a manual stroke");
-                await Eventually(() => edgeDevice.Writes.Skip(2).Any(w => Encoding.ASCII.GetString(w.Data) != "Vibrate:0;"), "a manual vibration");
+                await Eventually(() => edgeDevice.Writes.Any(w => Encoding.ASCII.GetString(w.Data) != "Vibrate:0;"), "a manual vibration");
 
                 await player.StopAsync();
                 Assert.False(player.IsRunning);
@@ -73,11 +67,9 @@ namespace GarreTra.Tests
             }
             finally
             {
-                player.Dispose();
-                await container.StopAsync();
-                container.Dispose();
-                BleSimulator.RemovePeripheral(keonDevice);
-                BleSimulator.RemovePeripheral(edgeDevice);
+                await player.StopAsync();
+                await AppFixture.ReleaseAsync(keon, keonDevice);
+                await AppFixture.ReleaseAsync(edge, edgeDevice);
             }
         }
 
@@ -182,7 +174,7 @@ namespace GarreTra.Tests
         public void Toys_accept_only_their_advertised_names()
         {
             var names = new[] { "Keon R2", "KEON2", "LVS-T01", "PowerBlow-2", "Rey", "LVS-Edge9" };
-            var devices = names.Select(n => BleSimulator.AddPeripheral(n)).ToArray();
+            var devices = names.Select(n => BleSimulator.AddSilentPeripheral(n)).ToArray();
             try
             {
                 Assert.True(new KiirooKeon().CanConnect(devices[0]));

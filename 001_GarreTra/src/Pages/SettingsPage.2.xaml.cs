@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace GarreTra.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
         private Frame AppSettingsFrame;

@@ -9,7 +9,6 @@ using Xamarin.Essentials;
 
 namespace GarreTra.Pages
 {
-  [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class ToySettingsPage : ContentPage
   {
     /// <summary>
@@ -73,20 +72,6 @@ namespace GarreTra.Pages
 
         return root;
       });
-    }
-
-    /// <summary>
-    /// Looks in the page's resources first, then the application's, so a page style overrides an
-    /// app-wide one; returns null if the key is missing or not a Style.
-    /// </summary>
-    private Style FindStyle(string key)
-    {
-      object value;
-      if (Resources != null && Resources.TryGetValue(key, out value))
-        return value as Style;
-      if (Application.Current?.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
-        return value as Style;
-      return null;
     }
   }
 }

@@ -2,7 +2,6 @@ using GarreTra.User;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace GarreTra.Pages {
-    [global::Xamarin.Forms.Xaml.XamlCompilation(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class ToySettingsPage : global::Xamarin.Forms.ContentPage {
         private global::Xamarin.Forms.DataTemplate CreateIntegerSettingTemplate() {
             // The factory runs once per item the list realizes, so each item gets its own

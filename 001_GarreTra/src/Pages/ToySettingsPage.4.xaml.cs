@@ -3,7 +3,6 @@ using Xamarin.Forms.Xaml;
 
 namespace GarreTra.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ToySettingsPage : ContentPage
     {
     }

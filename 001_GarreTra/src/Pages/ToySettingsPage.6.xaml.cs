@@ -1,7 +1,3 @@
-using GarreTra.Toy;
-using GarreTra.Toy.Ble;
-using GarreTra.Toy.Constants;
-using GarreTra.Toy.ExtractBleDeviceInfo;
 using GarreTra.User;
 using System.ComponentModel;
 using System.Net.Http;
@@ -12,7 +8,6 @@ using Xamarin.Forms.Xaml;
 
 namespace GarreTra.Pages
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ToySettingsPage : ContentPage
 	{
 		private DataTemplate CreateToggleSettingTemplate()

@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using GarreTra;
 using GarreTra.Controls;
 using GarreTra.Toys;
-using GarreTra.Toys.Settings;
 using GarreTra.User;
 
 using System.Linq;

@@ -5,13 +5,9 @@ using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using GarreTra.Exceptions;
-using GarreTra.Bluetooth;
-using GarreTra.Management;
 using GarreTra.User;
 
 namespace GarreTra.Pages {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ToySettingsPage : ContentPage {
 
 		/// <summary>
@@ -85,18 +81,6 @@ namespace GarreTra.Pages {
 
 				return root;
 			});
-		}
-
-		/// <summary>
-		/// Page resources win over application resources. A missing key or a non-Style entry gives
-		/// null, which leaves the control unstyled.
-		/// </summary>
-		private Style FindStyle(string key) {
-			if (Resources != null && Resources.TryGetValue(key, out var value))
-				return value as Style;
-			if (Application.Current != null && Application.Current.Resources != null && Application.Current.Resources.TryGetValue(key, out value))
-				return value as Style;
-			return null;
 		}
 
 	}

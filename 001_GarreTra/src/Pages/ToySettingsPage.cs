@@ -5,7 +5,6 @@ using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 namespace GarreTra.Pages
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ToySettingsPage : ContentPage
     {
         private DataTemplate CreateStringSettingTemplate()
@@ -46,24 +45,6 @@ namespace GarreTra.Pages
 
                 return container;
             });
-        }
-
-        /// <summary>
-        /// Looks up a resource in the page's own dictionary first, then the application's, so a
-        /// page-level style overrides an app-wide one with the same key. Returns null when neither
-        /// has the key, and the callers' Style casts then set no style.
-        /// </summary>
-        private object FindResource(string key)
-        {
-            if (Resources != null && Resources.TryGetValue(key, out var value))
-            {
-                return value;
-            }
-            if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-            {
-                return value;
-            }
-            return null;
         }
     }
 }

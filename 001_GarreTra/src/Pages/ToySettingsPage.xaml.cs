@@ -22,6 +22,17 @@ namespace GarreTra.Pages
             // them.
             InitializeComponent();
 
+            // The code-built templates replace the XAML ones; only the enum template stays from
+            // the XAML.
+            var selector = (SettingDataTemplateSelector)Resources["SettingDataTemplateSelector"];
+            selector.StringSettingTemplate = CreateStringSettingTemplate();
+            selector.IntegerSettingTemplate = CreateIntegerSettingTemplate();
+            selector.DoubleSettingTemplate = new DataTemplate(LoadDoubleSettingTemplate);
+            selector.ToggleSettingTemplate = CreateToggleSettingTemplate();
+            selector.RangeIntegerSettingTemplate = new DataTemplate(() => new RangeSettingTemplate().LoadDataTemplate());
+            selector.RangeDoubleSettingTemplate = CreateRangeDoubleSettingTemplate();
+            selector.LowerUpperDoubleSettingTemplate = CreateLowerUpperDoubleSettingTemplate();
+
             Title = title;
             Header.Text = title;
             List.ItemsSource = settings;

@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Authentication;
 using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Essentials;
@@ -33,6 +34,11 @@ namespace GarreTra.Pages
         public WebPlayerSource Status { get; }
 
         public string Url => webViewElement.Uri;
+
+        /// <summary>
+        /// Makes deep links open the development portal instead of the live one.
+        /// </summary>
+        public bool ChangeUrlToDevelopment { get; set; }
 
         public WebPage(WebPlayerSource status, Settings settings, ICookieContainer cookieContainer, HandyDeviceController handyController, Session session)
         {
@@ -81,6 +87,50 @@ namespace GarreTra.Pages
                 webViewElement.NavigateTo(url, false);
             else
                 _ = DisplayToastAsync("Invalid URL");
+        }
+
+        /// <summary>
+        /// Signs the session in with the deep link's token, when there is one, and then opens url
+        /// in the browser tab. The sign-in ends off the main thread, so the pages are changed on it.
+        /// </summary>
+        public async Task WebViewTokenHandling(string url, string token)
+        {
+            try
+            {
+                if (!string.IsNullOrEmpty(token))
+                {
+                    await session.Login(Session.LoginType.First, token, null);
+                    await MainThread.InvokeOnMainThreadAsync(() => { settings.ShowPlayer = true; });
+                }
+            }
+            catch (AuthenticationException authException)
+            {
+                // Ok still opens the page, without the sign-in; Cancel goes back to the main page.
+                if (!await MainThread.InvokeOnMainThreadAsync(() => App.Current.MainPage.DisplayAlert(
+                    "Authentication failed",
+                    authException.Message,
+                    "Ok",
+                    "Cancel")))
+                {
+                    App.Current.NavigateToMainPage();
+                    return;
+                }
+            }
+            catch (Exception exception)
+            {
+                await MainThread.InvokeOnMainThreadAsync(async () =>
+                {
+                    await App.Current.MainPage.DisplayAlert("OpenDeeplinkWithUri failed", exception.Message, "Ok");
+                    App.Current.NavigateToMainPage();
+                });
+                return;
+            }
+
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                settings.ShowWebBrowser = true;
+                App.Current.NavigateToBrowser(url);
+            });
         }
 
         private bool IsValidUrl(ref string urlString)
@@ -208,7 +258,7 @@ namespace GarreTra.Pages
 
                 var body = new FormUrlEncodedContent
                 (
-                    new System.Collections.Generic.Dictionary<string, string>
+                    new global::System.Collections.Generic.Dictionary<string, string>
                     {
                         { "sceneId", videoId },
                         { "project", projectId }

@@ -14,6 +14,8 @@ using Xamarin.Essentials;
 using Environment = Android.OS.Environment;
 using Uri = Android.Net.Uri;
 
+[assembly: Xamarin.Forms.Dependency(typeof(GarreTra.AndroidOS.AndroidDevice))]
+
 namespace GarreTra.AndroidOS
 {
     public sealed class AndroidDevice : IDevice

@@ -4,6 +4,8 @@ using Android.Webkit;
 using GarreTra.User;
 using Java.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(GarreTra.AndroidOS.CookieContainer))]
+
 namespace GarreTra.AndroidOS
 {
     public class CookieContainer : ICookieContainer

@@ -5,6 +5,8 @@ using Firebase.Analytics;
 using GarreTra.User;
 using AnalyticsBundle = Android.OS.Bundle;
 
+[assembly: Xamarin.Forms.Dependency(typeof(GarreTra.AndroidOS.FirebaseAnalyticsService))]
+
 namespace GarreTra.AndroidOS
 {
     public sealed class FirebaseAnalyticsService : IAnalyticsService

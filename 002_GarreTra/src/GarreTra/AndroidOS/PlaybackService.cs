@@ -5,6 +5,8 @@ using GarreTra.User;
 using Microsoft.Extensions.DependencyInjection;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(GarreTra.AndroidOS.PlaybackService))]
+
 namespace GarreTra.AndroidOS
 {
     public sealed class PlaybackService : IPlaybackService
@@ -21,8 +23,8 @@ namespace GarreTra.AndroidOS
 
             switch (target)
             {
-                case ExecutionContext.Unknown:
-                case ExecutionContext.Foreground:
+                case ExecutionContext.None:
+                case ExecutionContext.Main:
                     Android.App.Application.Context.StopService(new Intent(Android.App.Application.Context, typeof(ForegroundPlaybackService)));
                     break;
 

@@ -83,6 +83,7 @@ namespace GarreTra.Commands
                                 }
                             }
                         }
+                        else await Task.Delay(10, token); // nothing to read yet: wait instead of spinning
                     }
                 }
             }

@@ -64,7 +64,7 @@ namespace GarreTra.Pages
 
 		private void RefreshView_Refreshing(object sender, EventArgs arg)
 		{
-			// Setting IsRefreshing, by the Scan/Stop buttons or the scanning-state handler, raises
+			// Setting IsRefreshing to true, by the Scan button or the scanning-state handler, raises
 			// Refreshing too; returning when both already agree keeps a state echo from starting
 			// or stopping a scan twice.
 			if (RefreshView.IsRefreshing == devices.IsScanning) return;
@@ -83,9 +83,10 @@ namespace GarreTra.Pages
 
 		private void Button_Clicked(object sender, EventArgs arg)
 		{
-			// Flips IsRefreshing; the Refreshing handler then starts or stops the scan, and the
-			// bindings swap Stop and Scan.
-			RefreshView.IsRefreshing ^= true;
+			// Flips IsRefreshing and the bindings swap Stop and Scan; turning it on raises
+			// Refreshing, which starts the scan, turning it off raises nothing, so Stop stops it here.
+			if (!(RefreshView.IsRefreshing ^= true))
+				devices.StopScanning();
 		}
 	}
 }

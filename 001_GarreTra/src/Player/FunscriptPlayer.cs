@@ -123,6 +123,7 @@ namespace GarreTra.Player
         private async void OnIsPlayingChanged()
         {
             OnPropertyChanged(nameof(IsPlaying));
+            PlayerUpdate(this, EventArgs.Empty);
             // stop toys once player stops playing
             if (!IsPlaying)
             {

@@ -192,9 +192,10 @@ namespace GarreTra.Toys
             lock (this.Toys)
             {
                 // Casts every entry to IBluetoothToy, so the list must only hold Bluetooth toys or
-                // this throws.
+                // this throws. The toy is the one that accepts the device, as on discovery: an
+                // advertised name such as "LVS-Edge01" is not the toy's Name.
                 var toy = this.Toys
-                    .FirstOrDefault(toy => ((IBluetoothToy)toy).Name == args.Device.Name);
+                    .FirstOrDefault(toy => ((IBluetoothToy)toy).CanConnect(args.Device));
                 if (toy != null)
                 {
                     int oldIndex = this.Toys.IndexOf(toy);

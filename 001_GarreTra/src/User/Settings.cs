@@ -141,15 +141,17 @@ namespace GarreTra.User
             HandyKey = Preferences.Get(nameof(HandyKey), HandyKey);
             Speed = Preferences.Get(nameof(Speed), Speed);
 
-            // Manual range is not persisted; every load resets it to the full 0 to 1 span.
-            ManualModeRange = new LowerUpperDoubleSetting("ManualModeRange", "ManualModeRange", string.Empty, 0, 1);
+            // Manual range is not persisted; every load resets it to the full 0 to 1 span, on the
+            // same object, which the Manual page's range slider is bound to.
+            (ManualModeRange.LowerValue, ManualModeRange.UpperValue) = (0, 1);
 
             // Cleared afterwards so that ordinary assignments notify only on real changes.
             forcePropertyUpdate = false;
         }
 
         /// <summary>
-        /// DarkTheme, Speed, ShowWebBrowser and ShowPlayer are left as they are.
+        /// Restores the defaults of the field initializers. DarkTheme, Speed, ShowWebBrowser and
+        /// ShowPlayer are left as they are.
         /// </summary>
         public void Reset()
         {
@@ -158,9 +160,9 @@ namespace GarreTra.User
             AutoscanBleDevices = true;
             DoHelloStrokes = true;
             ScriptDelay = 0;
-            HandyEnabled = false;
+            HandyEnabled = true;
             HandyKey = null;
-            ManualModeRange = new LowerUpperDoubleSetting("ManualModeRange", "ManualModeRange", string.Empty, 0, 1);
+            (ManualModeRange.LowerValue, ManualModeRange.UpperValue) = (0, 1);
             // Url is stored as an empty string rather than removed, so the getter returns "" and
             // not null after a reset.
             Url = string.Empty;

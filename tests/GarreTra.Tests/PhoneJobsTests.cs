@@ -397,7 +397,7 @@ namespace GarreTra.Tests
                 Assert.Equal(new[] { "Location", "Bluetooth is turned off", "No Wi-Fi connection" }, AndroidHost.Alerts.Skip(alerts).Select(a => a.Title));
                 Assert.Contains(Manifest.Permission.AccessFineLocation, AndroidHost.GrantedPermissions);
                 Assert.Equal(BluetoothState.On, CrossBluetoothLE.Current.State);
-                Assert.Equal("android.settings.WIFI_SETTINGS", AndroidHost.StartedActivities.Last().Action);
+                await Eventually(() => AndroidHost.StartedActivities.LastOrDefault()?.Action == "android.settings.WIFI_SETTINGS", "the Wi-Fi settings opened");
 
                 // Cancel leaves Bluetooth off and opens nothing; permissions granted are not asked again.
                 alerts = AndroidHost.Alerts.Count;

@@ -519,21 +519,10 @@ namespace GarreTra.Tests
             return previous;
         }
 
-        private static Task OnMain(Action action) => MainThread.InvokeOnMainThreadAsync(action);
-
         private static Task<T> OnMainResult<T>(Func<T> func) => MainThread.InvokeOnMainThreadAsync(func);
 
         /// <summary>The first view under the element (its content and children) that matches.</summary>
         private static T Find<T>(Element root, Func<T, bool> match) where T : Element =>
             All<T>(root).First(match);
-
-        private static IEnumerable<T> All<T>(Element root) where T : Element
-        {
-            if (root is T found)
-                yield return found;
-            foreach (var child in ((IElementController)root).LogicalChildren)
-                foreach (var element in All<T>(child))
-                    yield return element;
-        }
     }
 }

@@ -60,14 +60,9 @@ namespace GarreTra.Tests
         private WebPage Web => app.Get<WebPage>();
         private HybridWebView WebView => Web.FindByName<HybridWebView>("webViewElement");
 
-        private static Task Ui(Action action) => MainThread.InvokeOnMainThreadAsync(action);
-
         private Task<Page[]> TabsAsync() => MainThread.InvokeOnMainThreadAsync(() => Main.Children.ToArray());
 
-        private static IEnumerable<Element> Descendants(Element element) =>
-            ((IElementController)element).LogicalChildren.SelectMany(child => new[] { child }.Concat(Descendants(child)));
-
-        private static Button ButtonOf(Element element, string text) => Descendants(element).OfType<Button>().Single(b => b.Text == text);
+        private static Button ButtonOf(Element element, string text) => All<Button>(element).Single(b => b.Text == text);
 
         private static Task<VrPlayerPeer> StartPeerAsync(bool paused = false) =>
             VrPlayerPeer.StartAsync(new VrPlayerOptions { Paused = paused, Log = TextWriter.Null });
@@ -88,7 +83,7 @@ namespace GarreTra.Tests
         /// <summary>Signed out, the main page on the tab and web page it had, alerts accepted, demo unpaid again.</summary>
         private async Task RestoreAsync((Page Tab, string Url, bool? ShowPlayer, bool ShowWebBrowser) before)
         {
-            await Ui(() =>
+            await OnMain(() =>
             {
                 if (Session.LoggedIn)
                     Session.Logout();
@@ -107,7 +102,7 @@ namespace GarreTra.Tests
         }
 
         /// <summary>The Player tab shown, as a token sign-in leaves it.</summary>
-        private Task ShowPlayerTabAsync() => Ui(() =>
+        private Task ShowPlayerTabAsync() => OnMain(() =>
         {
             Settings.ShowPlayer = true;
             Main.CurrentPage = Player;
@@ -117,7 +112,7 @@ namespace GarreTra.Tests
         {
             var login = app.Get<LoginPage>();
             await Eventually(() => app.App.MainPage == login, "the login page");
-            await Ui(() =>
+            await OnMain(() =>
             {
                 login.FindByName<Entry>("Username").Text = user;
                 login.FindByName<Entry>("Password").Text = password;
@@ -135,15 +130,15 @@ namespace GarreTra.Tests
             {
                 await ShowPlayerTabAsync();
                 shown.Clear();
-                await Ui(() => ButtonOf(Player, "Sign in").SendClicked());
+                await OnMain(() => ButtonOf(Player, "Sign in").SendClicked());
                 await Eventually(() => app.App.MainPage == login, "the login page");
 
                 var submit = login.FindByName<Button>("Submit");
-                await Ui(() => login.FindByName<Entry>("Username").Text = "demo");
+                await OnMain(() => login.FindByName<Entry>("Username").Text = "demo");
                 Assert.False(submit.IsEnabled);
-                await Ui(() => login.FindByName<Entry>("Password").Text = "demo-pass");
+                await OnMain(() => login.FindByName<Entry>("Password").Text = "demo-pass");
                 Assert.True(submit.IsEnabled);
-                await Ui(() => submit.SendClicked());
+                await OnMain(() => submit.SendClicked());
 
                 await Eventually(() => Session.LoggedIn && app.App.MainPage == Main, "signed in on the main page", 15000);
                 Assert.Equal(new[] { typeof(LoginPage), typeof(LoadingPage), typeof(MainPage) }, shown.Select(p => p.GetType()));
@@ -176,7 +171,7 @@ namespace GarreTra.Tests
                     ("demo", "demo-pass", "Access only for Premium users"),
                 })
                 {
-                    await Ui(() => app.App.NavigateToLoginPage());
+                    await OnMain(() => app.App.NavigateToLoginPage());
                     await SignInAsync(user, password);
                     await Eventually(() => AndroidHost.Alerts.Count > alerts && app.App.MainPage == Main, "the refusal", 15000);
                     var alert = AndroidHost.Alerts.Last();
@@ -188,7 +183,7 @@ namespace GarreTra.Tests
             }
             finally
             {
-                await Ui(() => app.App.MainPage = Main);
+                await OnMain(() => app.App.MainPage = Main);
             }
         }
 
@@ -207,7 +202,7 @@ namespace GarreTra.Tests
                 await Eventually(() => unity.Funscript != null, "the player's script", 10000);
                 Assert.NotNull(await SecureStorage.GetAsync("session_id"));
 
-                await Ui(() => ButtonOf(Player, "Sign out").SendClicked());
+                await OnMain(() => ButtonOf(Player, "Sign out").SendClicked());
                 await Eventually(() => !Session.LoggedIn, "signed out");
 
                 Assert.Equal("Are you sure you want to disconnect?", AndroidHost.Alerts.Last().Title);
@@ -236,7 +231,7 @@ namespace GarreTra.Tests
                 foreach (var open in new Func<Task>[]
                 {
                     () => AndroidHost.DeliverIntentAsync(app.Activity, new Intent(Intent.ActionView, Android.Net.Uri.Parse(Link))),
-                    () => Ui(() => app.App.SendOnAppLinkRequestReceived(new Uri(Link))),
+                    () => OnMain(() => app.App.SendOnAppLinkRequestReceived(new Uri(Link))),
                 })
                 {
                     shown.Clear();
@@ -247,7 +242,7 @@ namespace GarreTra.Tests
                     Assert.IsType<LoadingPage>(shown.First());
                     Assert.Contains(Player, await TabsAsync());
                     Assert.Equal(("token", "demo"), (app.Servers.SignIns.Last().Kind, app.Servers.SignIns.Last().Login));
-                    await Ui(() =>
+                    await OnMain(() =>
                     {
                         Session.Logout();
                         WebView.NavigateTo(before.Url, true);
@@ -271,7 +266,7 @@ namespace GarreTra.Tests
                 {
                     var alerts = AndroidHost.Alerts.Count;
                     AndroidHost.AcceptAlerts = accept;
-                    await Ui(() =>
+                    await OnMain(() =>
                     {
                         WebView.NavigateTo(before.Url, true);
                         Main.CurrentPage = Main.Children.Last();
@@ -379,9 +374,9 @@ namespace GarreTra.Tests
             try
             {
                 // The browser opens on the last page the user saw.
-                await Ui(() => WebView.NavigateTo("https://garretra.com/scenes", true));
-                await Ui(() => Main.CurrentPage = Web);
-                await Ui(() =>
+                await OnMain(() => WebView.NavigateTo("https://garretra.com/scenes", true));
+                await OnMain(() => Main.CurrentPage = Web);
+                await OnMain(() =>
                 {
                     entry.Text = "garretra.com/scenes/1001";
                     entry.SendCompleted();
@@ -398,11 +393,11 @@ namespace GarreTra.Tests
                 }
                 Assert.Contains((byte)53, keonDevice.Writes.Select(w => w.Data[3]));
 
-                await Ui(() => Main.CurrentPage = Main.Children.Last());
+                await OnMain(() => Main.CurrentPage = Main.Children.Last());
                 Assert.Equal("vrPlayerSettings.pause();", evaluated.Last());
                 WebView.InvokeAction("Pause");
                 await Eventually(() => !source.IsPlaying, "the page paused");
-                await Ui(() => Main.CurrentPage = Web);
+                await OnMain(() => Main.CurrentPage = Web);
                 Assert.Equal("vrPlayerSettings.play();", evaluated.Last());
 
                 await AndroidHost.BackPressedAsync(app.Activity);
@@ -414,7 +409,7 @@ namespace GarreTra.Tests
             {
                 WebView.EvalRequested -= onEval;
                 CookieManager.Instance.SetCookie("https://garretra.com/", "auth_jwt=");
-                await Ui(() =>
+                await OnMain(() =>
                 {
                     WebView.NavigateTo(url, true);
                     Main.CurrentPage = tab;
@@ -431,8 +426,8 @@ namespace GarreTra.Tests
             CookieManager.Instance.SetCookie("https://garretra.com/", "auth_jwt=" + app.Servers.IssueSessionId("demo"));
             try
             {
-                await Ui(() => Main.CurrentPage = Web);
-                await Ui(() =>
+                await OnMain(() => Main.CurrentPage = Web);
+                await OnMain(() =>
                 {
                     entry.Text = "garretra .com";
                     entry.SendCompleted();
@@ -440,7 +435,7 @@ namespace GarreTra.Tests
                 await Eventually(() => VisualElementExtension.Toasts.LastOrDefault() == "Invalid URL", "the invalid URL toast");
                 Assert.Equal(url, Web.Url);
 
-                await Ui(() => WebView.NavigateTo("https://garretra.com/scenes/1003", false));
+                await OnMain(() => WebView.NavigateTo("https://garretra.com/scenes/1003", false));
                 WebView.InvokeAction("VideoId|1003|garretra");
                 await Eventually(() => VisualElementExtension.Toasts.LastOrDefault() == "Failed to load script.", "the failure toast", 10000);
                 Assert.Null(app.Get<WebPlayerSource>().Funscript);
@@ -448,7 +443,7 @@ namespace GarreTra.Tests
             finally
             {
                 CookieManager.Instance.SetCookie("https://garretra.com/", "auth_jwt=");
-                await Ui(() =>
+                await OnMain(() =>
                 {
                     WebView.NavigateTo(url, true);
                     Main.CurrentPage = tab;
@@ -461,15 +456,15 @@ namespace GarreTra.Tests
         {
             var (tab, source) = (Main.CurrentPage, app.Get<WebPlayerSource>());
             var page = app.Get<SettingsPage>();
-            var frame = Descendants(page).OfType<Frame>().Single(f => f.StyleId == "HandySettingsFrame");
-            var (enable, key) = (Descendants(frame).OfType<Switch>().Single(), Descendants(frame).OfType<Entry>().Single());
+            var frame = All<Frame>(page).Single(f => f.StyleId == "HandySettingsFrame");
+            var (enable, key) = (All<Switch>(frame).Single(), All<Entry>(frame).Single());
             var (wasEnabled, toasts) = (Settings.HandyEnabled, VisualElementExtension.Toasts.Count);
             var handy = app.Servers.GetHandy("handy-demo");
             // A script the web page loaded.
             source.SetFunscript(Funscript.Deserialize("Wave", File.ReadAllText(Path.Combine(ServersData.DataFolder, "scripts", "wave.funscript"))));
             try
             {
-                await Ui(() =>
+                await OnMain(() =>
                 {
                     Main.CurrentPage = page;
                     enable.IsToggled = false;
@@ -487,13 +482,13 @@ namespace GarreTra.Tests
                 source.OnStop();
                 await Eventually(() => !handy.Playing, "syncPlay pause");
 
-                await Ui(() => key.Text = "no-such-key");
+                await OnMain(() => key.Text = "no-such-key");
                 await Eventually(() => VisualElementExtension.Toasts.Skip(toasts).Any(t => t.Contains("Device is not connected")), "the unknown key told", 15000);
             }
             finally
             {
                 source.Reset();
-                await Ui(() =>
+                await OnMain(() =>
                 {
                     key.Text = null;
                     Settings.HandyEnabled = wasEnabled;

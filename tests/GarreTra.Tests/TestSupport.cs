@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using GarreTra.Toys.Contracts;
 using Plugin.BLE;
+using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 // The Bluetooth stand-in and Preferences are process-wide: tests run one at a time.
@@ -43,6 +46,19 @@ namespace GarreTra.Tests
         {
             BleSimulator.RemovePeripheral(device);
             await toy.DisconnectAsync();
+        }
+
+        /// <summary>Runs the action on the app's main thread, where views are changed.</summary>
+        public static Task OnMain(Action action) => MainThread.InvokeOnMainThreadAsync(action);
+
+        /// <summary>The element and every element under it (content and children) of that type.</summary>
+        public static IEnumerable<T> All<T>(Element root) where T : Element
+        {
+            if (root is T found)
+                yield return found;
+            foreach (var child in ((IElementController)root).LogicalChildren)
+                foreach (var element in All<T>(child))
+                    yield return element;
         }
 
         public static string Hex(byte[] data) => string.Join(" ", data.Select(b => b.ToString("X2")));

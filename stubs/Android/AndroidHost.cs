@@ -27,12 +27,26 @@ namespace Android
         private static readonly List<Intent> startedActivities = new List<Intent>();
         private static readonly List<AnalyticsEvent> analyticsEvents = new List<AnalyticsEvent>();
         private static readonly List<AlertArguments> alerts = new List<AlertArguments>();
+        private static volatile bool wifiConnected = true;
 
         /// <summary>The button alerts are answered with: accept (true, the default) or cancel (false).</summary>
         public static bool AcceptAlerts { get; set; } = true;
 
-        /// <summary>Whether Wi-Fi is connected (true, the default); without it WifiManager reports address 0.</summary>
-        public static bool WifiConnected { get; set; } = true;
+        /// <summary>
+        /// Whether Wi-Fi is connected (true, the default); without it WifiManager reports address 0.
+        /// A change raises Essentials' ConnectivityChanged on the main looper.
+        /// </summary>
+        public static bool WifiConnected
+        {
+            get => wifiConnected;
+            set
+            {
+                if (wifiConnected == value)
+                    return;
+                wifiConnected = value;
+                MainThreadDispatcher.Post(Connectivity.OnConnectivityChanged);
+            }
+        }
 
         /// <summary>Every notification posted, oldest first.</summary>
         public static IReadOnlyList<PostedNotification> Notifications => Snapshot(notifications);

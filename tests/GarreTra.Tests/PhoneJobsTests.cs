@@ -110,6 +110,12 @@ namespace GarreTra.Tests
                 await Eventually(() => container.IsScanning, "a new scan");
                 await Eventually(() => keon.State == DeviceState.Connected, "the KEON back");
 
+                // A lost Lovense toy, whose advertised name is not its Name, moves behind the toys with a signal.
+                var (hush, hushDevice) = await app.ConnectAsync<LovenseHush>("LVS-Z22");
+                Assert.Same(hush, container.Toys[0]);
+                await AppFixture.ReleaseAsync(hush, hushDevice);
+                Assert.True(container.Toys.IndexOf(hush) > container.Toys.IndexOf(keon));
+
                 var message = page.FindByName<Frame>("BluetoothDisabledMessage");
                 var scan = Find<Button>(page, b => b.Text == "Scan");
                 BleSimulator.SetState(BluetoothState.Off);
@@ -204,6 +210,7 @@ namespace GarreTra.Tests
             var script = app.Get<FunscriptPlayer>();
             var web = app.Get<WebPlayerSource>();
             var (keon, device) = await app.ConnectAsync<KiirooKeon>("KEON");
+            var (cyclone, cycloneDevice) = await app.ConnectAsync<VorzeCycloneSa>("CycSA");
             var previous = await ShowAsync(page);
             var play = Find<Button>(page, b => b.Text == "Play");
             var pause = Find<Button>(page, b => b.Text == "Pause");
@@ -218,6 +225,10 @@ namespace GarreTra.Tests
                 await Eventually(() => manual.IsRunning && !script.IsRunning && pause.IsVisible && !play.IsVisible, "the manual player");
                 // Full strokes in half a second: KEON speed about 37, where one second gives 17.
                 await Eventually(() => device.Writes.Any(w => w.Data[2] > 17 && w.Data[3] == 100), "faster strokes");
+                // The Cyclone turns a full stroke in 0.5 s at 1 / 0.5 / 4 of its top speed: 50, not 100.
+                cycloneDevice.ClearWrites();
+                await Eventually(() => cycloneDevice.Writes.Count > 1, "the Cyclone's turns");
+                Assert.All(cycloneDevice.Writes, w => Assert.InRange(w.Data[2] & 0x7F, 40, 50));
 
                 await OnMain(() => (range.LowerValue, range.UpperValue) = (0.25, 0.75));
                 device.ClearWrites();
@@ -248,6 +259,7 @@ namespace GarreTra.Tests
                 });
                 await app.Get<PlaybackManager>().StartScriptPlayerAsync();
                 await AppFixture.ReleaseAsync(keon, device);
+                await AppFixture.ReleaseAsync(cyclone, cycloneDevice);
                 await ShowAsync(previous);
             }
         }
@@ -342,21 +354,20 @@ namespace GarreTra.Tests
         }
 
         [Fact]
-        public async Task Sleep_stops_the_services_only_without_Run_In_Background_and_the_resume_without_WiFi_the_service()
+        public async Task Sleep_stops_the_services_only_without_Run_In_Background_and_a_WiFi_loss_stops_the_service()
         {
             var settings = app.Get<Settings>();
             var seen = AndroidHost.Notifications.Count;
             try
             {
-                // Signed in, the service runs in the background until the resume finds no Wi-Fi.
+                // Signed in, the service runs in the background until Wi-Fi goes.
                 await SignInAsync();
                 await AndroidHost.StopAsync(app.Activity);
                 await Eventually(ServiceRuns, "the foreground service");
                 AndroidHost.WifiConnected = false;
-                AndroidHost.AcceptAlerts = false;
-                await AndroidHost.ResumeAsync(app.Activity);
                 await Eventually(() => !ServiceRuns() && AndroidHost.Notifications.Skip(seen).Any(n => n.Tag == "Issue" && n.Notification.Text == "Wi-Fi shut down"), "the Wi-Fi issue");
                 AndroidHost.WifiConnected = true;
+                await AndroidHost.ResumeAsync(app.Activity);
                 await SignOutAsync();
 
                 // Signed out, sleeping with Run In Background keeps the services and starts no foreground service.

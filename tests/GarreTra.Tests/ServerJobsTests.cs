@@ -351,6 +351,11 @@ namespace GarreTra.Tests
                 await Eventually(() => manual.IsRunning && manual.IsEdgingEnabled && scriptPlayer.IsEdgingEnabled, "manual edging");
                 // Manual strokes at the edging intensity, 0.6 of each full stroke: up to 60 %, down to 40 %.
                 await Eventually(() => keonDevice.Writes.Any(w => w.Data[3] is 60 or 40), "manual edging strokes", 8000);
+
+                // Un-pausing in manual mode leaves the script player stopped (the edging change shows it was read).
+                await peer.SendCommandsAsync(new PlayerCommands(false, true, false, false));
+                await Eventually(() => !manual.IsEdgingEnabled, "the commands read");
+                Assert.True(manual.IsRunning && !scriptPlayer.IsRunning);
             }
             finally
             {

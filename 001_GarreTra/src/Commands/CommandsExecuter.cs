@@ -51,9 +51,10 @@ namespace GarreTra.Commands
                 case CommandType.ReturnToBase:
                     return status.ReturnToBase ? toysContainer.MoveToysToBaseAsync() : Task.CompletedTask;
                 case CommandType.PauseScript:
+                    // In manual mode the script player stays stopped, so both never drive the toys at once.
                     return status.ScriptPaused
                         ? playbackManager.ScriptPlayer.StopAsync()
-                        : playbackManager.ScriptPlayer.StartAsync();
+                        : status.ManualMode ? Task.CompletedTask : playbackManager.ScriptPlayer.StartAsync();
                 case CommandType.ManualMode:
                     return status.ManualMode
                         ? playbackManager.StartManualPlayerAsync()

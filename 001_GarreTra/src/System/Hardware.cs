@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.EventArgs;
+using Xamarin.Essentials;
 
 namespace GarreTra.System
 {
@@ -34,6 +35,7 @@ namespace GarreTra.System
 
             status = new HardwareInfo { wifi = HasWifi(), bluetooth = CrossBluetoothLE.Current.State == BluetoothState.On };
             CrossBluetoothLE.Current.StateChanged += BluetoothStateChanged;
+            Connectivity.ConnectivityChanged += ConnectivityChanged;
         }
 
         public HardwareInfo Status
@@ -55,6 +57,11 @@ namespace GarreTra.System
         private void BluetoothStateChanged(object sender, BluetoothStateChangedArgs args)
         {
             Update(Status.wifi, args.NewState == BluetoothState.On);
+        }
+
+        private void ConnectivityChanged(object sender, ConnectivityChangedEventArgs args)
+        {
+            Update(HasWifi(), Status.bluetooth);
         }
 
         /// <summary>

@@ -181,7 +181,7 @@ namespace GarreTra.Toys
                         try
                         {
                             var posDelta = isEdgingEnabled ? move * toy.EdgingIntensity.Value : move;
-                            var vel = toy.PredictVelocity(posDelta, settings.Speed);
+                            var vel = toy.PredictVelocity(posDelta, 1);
                             await toy.RotateAsync(vel);
                         }
                         catch (Exception) { }

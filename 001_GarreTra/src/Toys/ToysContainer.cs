@@ -213,7 +213,7 @@ namespace GarreTra.Toys
             lock (this.Toys)
             {
                 var toy = this.Toys.FirstOrDefault(toy =>
-                    ((IBluetoothToy)toy).Name == args.Device.Name);
+                    ((IBluetoothToy)toy).CanConnect(args.Device));
                 if (toy != null)
                 {
                     // Moves the lost toy to just behind the last toy with a signal reading; with 3

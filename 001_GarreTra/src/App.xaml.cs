@@ -351,7 +351,7 @@ namespace GarreTra
                     ? $"https://development.player-portal.example/#/captcha/?redirect=/app/player/{HttpUtility.UrlEncode(uri.ToString())}"
                     : $"https://player-portal.example/#/captcha/?redirect=/app/player/{HttpUtility.UrlEncode(uri.ToString())}";
 
-                return webPage.WebViewTokenHandling(url, token);
+                webPage.WebViewTokenHandling(url, token);
             });
         }
 

@@ -1,38 +1,28 @@
 // Stands in for the Handy cloud API v1, https://www.handyfeeling.com/api/v1/{connectionKey}/{command}, that
 // HandyDeviceController calls, with one simulated Handy per known connection key.
 using System.Collections.Concurrent;
-using System.Globalization;
 using Microsoft.AspNetCore.Http;
 
 namespace GarreTra.Stubs.Servers;
 
 /// <summary>The state of one simulated Handy, as the cloud API left it.</summary>
-public sealed class HandyDevice(string key, string version)
+public sealed class HandyDevice
 {
-    public string Key { get; } = key;
-    public string Version { get; } = version;
     /// <summary>DeviceWorkMode as an integer: Off 0, Automatic 1, Position 2, Calibration 3, Sync 4.</summary>
     public int Mode { get; internal set; }
     public bool Playing { get; internal set; }
-    public int Offset { get; internal set; }
     public string? ScriptUrl { get; internal set; }
     public string? ScriptName { get; internal set; }
     /// <summary>The prepared script's points, (ms, position).</summary>
     public IReadOnlyList<(long At, int Position)>? Script { get; internal set; }
-    /// <summary>The video time (ms) of the last syncPlay.</summary>
-    public long PlayTime { get; internal set; }
-    /// <summary>Every command received, with its query, in order.</summary>
-    public List<string> Commands { get; } = new();
 }
 
 internal sealed class HandyCloud(ServersData data, FileStore store)
 {
     private readonly ConcurrentDictionary<string, HandyDevice> devices = new(
-        data.Handy.Devices.ToDictionary(d => d.Key, d => new HandyDevice(d.Key, d.Version)));
+        data.Handy.Devices.ToDictionary(d => d.Key, d => new HandyDevice()));
 
     public HandyDevice? Get(string key) => devices.TryGetValue(key, out var d) ? d : null;
-
-    public HandyDevice Add(string key) => devices.GetOrAdd(key, k => new HandyDevice(k, data.Handy.Latest));
 
     public IResult Handle(string key, string command, HttpRequest request)
     {
@@ -43,10 +33,8 @@ internal sealed class HandyCloud(ServersData data, FileStore store)
         object Fail(string error) => new { cmd = command, connected = true, success = false, error };
         lock (device)
         {
-            device.Commands.Add(command + request.QueryString);
             object answer = command switch
             {
-                "getVersion" => new { cmd = command, connected = true, success = true, version = device.Version, latest = data.Handy.Latest },
                 "getStatus" => new { cmd = command, connected = true, success = true, mode = device.Mode, playing = device.Playing },
                 "getServerTime" => new { cmd = command, connected = true, success = true, serverTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() },
                 "setMode" => int.TryParse(Query("mode"), out var mode) && mode is >= 0 and <= 4
@@ -56,11 +44,8 @@ internal sealed class HandyCloud(ServersData data, FileStore store)
                 "syncPlay" => device.Script == null
                     ? Fail("No script prepared")
                     : bool.TryParse(Query("play"), out var play)
-                        ? Play(device, play, Query("time"), command)
+                        ? Play(device, play, command)
                         : Fail($"Invalid play '{Query("play")}'"),
-                "syncOffset" => int.TryParse(Query("offset"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var offset)
-                    ? SetOffset(device, offset, command)
-                    : Fail($"Invalid offset '{Query("offset")}'"),
                 _ => Fail($"Unknown command '{command}'")
             };
             return Results.Json(answer);
@@ -74,17 +59,10 @@ internal sealed class HandyCloud(ServersData data, FileStore store)
         return new { cmd = command, connected = true, success = true, mode };
     }
 
-    private static object Play(HandyDevice device, bool play, string? time, string command)
+    private static object Play(HandyDevice device, bool play, string command)
     {
         device.Playing = play;
-        if (long.TryParse(time, out var ms)) device.PlayTime = ms;
-        return new { cmd = command, connected = true, success = true, playing = play, setOffset = device.Offset };
-    }
-
-    private static object SetOffset(HandyDevice device, int offset, string command)
-    {
-        device.Offset = offset;
-        return new { cmd = command, connected = true, success = true, setOffset = offset };
+        return new { cmd = command, connected = true, success = true, playing = play };
     }
 
     /// <summary>Fetches the CSV from the store stand-in and keeps it when every line reads as "ms,position".</summary>

@@ -52,12 +52,10 @@ public sealed class StoreCredentials
 
 public sealed class HandyData
 {
-    public string Latest { get; set; } = "";
     public List<HandyDeviceData> Devices { get; set; } = new();
 }
 
 public sealed class HandyDeviceData
 {
     public string Key { get; set; } = "";
-    public string Version { get; set; } = "";
 }

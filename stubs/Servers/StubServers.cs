@@ -51,8 +51,6 @@ public sealed class StubServers : IAsyncDisposable
 
     /// <summary>The simulated Handy for a connection key, or null for a key the cloud does not know.</summary>
     public HandyDevice? GetHandy(string key) => handy.Get(key);
-    /// <summary>Makes a connection key known, as when a Handy with that key comes online.</summary>
-    public HandyDevice AddHandy(string key) => handy.Add(key);
 
     /// <summary>Starts the hosts and the proxy (port 0: a free one). Each request served is written to log
     /// (Console.Out when null).</summary>

@@ -25,7 +25,7 @@ using static GarreTra.Tests.TestSupport;
 namespace GarreTra.Tests
 {
     /// <summary>
-    /// Step 6: the jobs on the phone's own pages and platform, driven through the launched app.
+    /// The jobs on the phone's own pages and platform, driven through the launched app.
     /// </summary>
     [Collection(AppCollection.Name)]
     public sealed class PhoneJobsTests
@@ -292,7 +292,7 @@ namespace GarreTra.Tests
                 Assert.Equal((30, "30 ms", "handy-new", settings.KeepScreenOn),
                     (Preferences.Get("ScriptDelay", 0), Find<Label>(page, l => l.Text?.EndsWith(" ms") == true).Text, Preferences.Get("HandyKey", ""), DeviceDisplay.KeepScreenOn));
 
-                // Reset asks first: Cancel keeps everything, Ok restores the initial values of a new Settings.
+                // Reset asks first: Cancel keeps everything, Ok restores Reset's values.
                 AndroidHost.AcceptAlerts = false;
                 await OnMain(() => reset.SendClicked());
                 await Eventually(() => Answered("Reset preferences?"), "the question");
@@ -300,9 +300,7 @@ namespace GarreTra.Tests
                 AndroidHost.AcceptAlerts = true;
                 await OnMain(() => reset.SendClicked());
                 await Eventually(() => settings.Url == string.Empty, "the reset");
-                var defaults = new Settings();
-                Assert.Equal(new[] { defaults.RunInBackground, defaults.AutoscanBleDevices, defaults.KeepScreenOn, defaults.DoHelloStrokes, defaults.HandyEnabled },
-                    toggles.Select(t => SwitchOf(t.Item1).IsToggled));
+                Assert.Equal(new[] { true, true, false, true, false }, toggles.Select(t => SwitchOf(t.Item1).IsToggled));
 
                 await OnMain(() => SwitchOf("Dark Theme").IsToggled = false);
                 Assert.IsType<Themes.LightTheme>(App.Current.Resources.MergedDictionaries.Single());

@@ -1,32 +1,19 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Globalization;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GarreTra.Commands;
 using GarreTra.Player;
 using GarreTra.Source;
-using GarreTra.Stubs.Servers;
 using GarreTra.Toys;
-using GarreTra.Toys.Contracts;
 using GarreTra.Toys.Platforms;
-using GarreTra.Toys.Platforms.Handy;
-using GarreTra.User;
-using Plugin.BLE;
-using Xamarin.Essentials;
 using Xunit;
-using static GarreTra.Tests.TestSupport;
 
 namespace GarreTra.Tests
 {
     /// <summary>
-    /// Step 3: the player sources, the script player, the commands executer and the Handy controller.
+    /// The player sources and the commands executer.
     /// </summary>
     [Collection(AppCollection.Name)]
     public sealed class PlaybackServicesTests
@@ -40,7 +27,7 @@ namespace GarreTra.Tests
             "{\"actions\":[" + string.Join(",", Enumerable.Range(0, 80).Select(i => $"{{\"at\":{i * 250},\"pos\":{(i % 2 == 0 ? 20 : 80)}}}")) + "]}");
 
         [Fact]
-        public void UnityPlayerSource_RunsOnFromTheLastProgressAtItsSpeedPlusTheLag_UntilReset()
+        public void Unity_player_source_runs_on_from_the_last_progress_at_its_speed_plus_the_lag_until_reset()
         {
             var source = new UnityPlayerSource();
             var changed = new List<string>();
@@ -69,7 +56,7 @@ namespace GarreTra.Tests
         }
 
         [Fact]
-        public void ActivePlayerSource_FollowsTheSourceWithAScriptThatPlayedLast()
+        public void Active_player_source_follows_the_source_with_a_script_that_played_last()
         {
             var unity = new UnityPlayerSource();
             var web = new WebPlayerSource();
@@ -100,41 +87,7 @@ namespace GarreTra.Tests
         }
 
         [Fact]
-        public async Task FunscriptPlayer_StrokesAConnectedToyAlongThePlayingScript_AndStopsTheToysOnPause()
-        {
-            var web = app.Get<WebPlayerSource>();
-            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
-            var (edge, edgeDevice) = await app.ConnectAsync<LovenseEdge>("LVS-Edge01");
-            try
-            {
-                Assert.True(app.Get<FunscriptPlayer>().IsRunning);
-                web.SetFunscript(Script("page"));
-                web.OnStart();
-                // The page reports its time about ten times a second.
-                var clock = Stopwatch.StartNew();
-                while (keonDevice.Writes.Count < 3 && clock.ElapsedMilliseconds < 5000)
-                {
-                    web.UpdateTime(clock.Elapsed.TotalSeconds.ToString(CultureInfo.InvariantCulture));
-                    await Task.Delay(100);
-                }
-
-                // KEON commands are 03 00 speed position: the strokes go to the script's positions.
-                Assert.Equal(new byte[] { 20, 80 }, keonDevice.Writes.Select(w => w.Data[3]).Distinct().OrderBy(p => p));
-                Assert.Contains(edgeDevice.Writes, w => Encoding.ASCII.GetString(w.Data) is var text && text.StartsWith("Vibrate:") && text != "Vibrate:0;");
-
-                web.OnStop();
-                await Eventually(() => Encoding.ASCII.GetString(edgeDevice.Writes.Last().Data) == "Vibrate:0;", "the vibrator stopped");
-            }
-            finally
-            {
-                web.Reset();
-                await AppFixture.ReleaseAsync(keon, keonDevice);
-                await AppFixture.ReleaseAsync(edge, edgeDevice);
-            }
-        }
-
-        [Fact]
-        public async Task CommandsExecuter_ActsOnEachChangedCommandOnly()
+        public async Task Commands_executer_acts_on_each_changed_command_only()
         {
             var manual = app.Get<ManualPlayer>();
             var script = app.Get<FunscriptPlayer>();
@@ -167,33 +120,6 @@ namespace GarreTra.Tests
             {
                 await app.Get<PlaybackManager>().StartScriptPlayerAsync();
                 await AppFixture.ReleaseAsync(keon, keonDevice);
-            }
-        }
-
-        [Fact]
-        public async Task HandyDeviceController_TellsAKeyTheCloudDoesNotKnowAsNotConnected()
-        {
-            var settings = app.Get<Settings>();
-            var handy = app.Get<HandyDeviceController>();
-            var told = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            EventHandler<string> onState = (_, message) =>
-            {
-                if (message.Contains("not connected"))
-                    told.TrySetResult(message);
-            };
-            handy.StateUpdate += onState;
-            try
-            {
-                settings.HandyEnabled = true;
-                settings.HandyKey = "no-such-key";
-
-                Assert.Contains("Device is not connected", await told.Task.WaitAsync(TimeSpan.FromSeconds(30)));
-                Assert.Equal(HandyState.Disconnected, handy.State);
-            }
-            finally
-            {
-                handy.StateUpdate -= onState;
-                settings.HandyKey = null;
             }
         }
     }

@@ -26,7 +26,7 @@ using static GarreTra.Tests.TestSupport;
 namespace GarreTra.Tests
 {
     /// <summary>
-    /// Step 5: the jobs that go through the servers stand-in and the VR player peer, driven through the
+    /// The jobs that go through the servers stand-in and the VR player peer, driven through the
     /// launched app's pages.
     /// </summary>
     [Collection(AppCollection.Name)]

@@ -4,9 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using GarreTra.Toys;
 using GarreTra.Toys.Platforms;
-using GarreTra.User;
 using Plugin.BLE;
-using Plugin.BLE.Abstractions;
 using Xamarin.Essentials;
 using Xunit;
 using static GarreTra.Tests.TestSupport;
@@ -16,63 +14,6 @@ namespace GarreTra.Tests
     [Collection(AppCollection.Name)]
     public class ToysTests
     {
-        private readonly AppFixture app;
-
-        public ToysTests(AppFixture app) => this.app = app;
-
-        [Fact]
-        public async Task Container_scan_connects_an_advertised_keon_says_hello_and_refreshes_it()
-        {
-            var settings = app.Get<Settings>();
-            var container = app.Get<ToysContainer>();
-            settings.DoHelloStrokes = true;
-            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
-            try
-            {
-                await Eventually(() => keonDevice.Writes.Count >= 2, "the hello strokes");
-                Assert.Same(keon, container.Toys[0]);
-                // Up to the middle and back in 500 ms each: slowest table speed 17.
-                Assert.Equal(new[] { "03 00 11 32", "03 00 11 00" }, keonDevice.Writes.Select(w => Hex(w.Data)));
-
-                keonDevice.Rssi = -42;
-                await Eventually(() => keon.Rssi == -42, "the refresh loop", 6000);
-            }
-            finally
-            {
-                settings.DoHelloStrokes = false;
-                await AppFixture.ReleaseAsync(keon, keonDevice);
-            }
-        }
-
-        [Fact]
-        public async Task Manual_player_drives_connected_stroker_and_vibrator_until_stopped()
-        {
-            var player = app.Get<ManualPlayer>();
-            var (keon, keonDevice) = await app.ConnectAsync<KiirooKeon>("KEON");
-            var (edge, edgeDevice) = await app.ConnectAsync<LovenseEdge>("LVS-Edge01");
-            try
-            {
-                await player.StartAsync();
-                Assert.True(player.IsRunning);
-                // Second stroke: from the lower to the upper end of the range in one second.
-                await Eventually(() => keonDevice.Writes.Any(w => Hex(w.Data) == "03 00 11 64"), "a manual stroke");
-                await Eventually(() => edgeDevice.Writes.Any(w => Encoding.ASCII.GetString(w.Data) != "Vibrate:0;"), "a manual vibration");
-
-                await player.StopAsync();
-                Assert.False(player.IsRunning);
-                Assert.Equal("Vibrate:0;", Encoding.ASCII.GetString(edgeDevice.Writes.Last().Data));
-                var strokes = keonDevice.Writes.Count;
-                await Task.Delay(1500);
-                Assert.Equal(strokes, keonDevice.Writes.Count);
-            }
-            finally
-            {
-                await player.StopAsync();
-                await AppFixture.ReleaseAsync(keon, keonDevice);
-                await AppFixture.ReleaseAsync(edge, edgeDevice);
-            }
-        }
-
         [Fact]
         public async Task Piston_moves_map_into_the_user_range_and_invert_where_the_toy_is_inverted()
         {

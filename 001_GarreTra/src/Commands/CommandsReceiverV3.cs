@@ -83,7 +83,11 @@ namespace GarreTra.Commands
                                 }
                             }
                         }
-                        else await Task.Delay(10, token); // nothing to read yet: wait instead of spinning
+                        else
+                        {
+                            // Nothing to read yet: wait instead of spinning.
+                            await Task.Delay(10, token);
+                        }
                     }
                 }
             }

@@ -85,7 +85,8 @@ namespace GarreTra.Pages
 		{
 			// Flips IsRefreshing and the bindings swap Stop and Scan; turning it on raises
 			// Refreshing, which starts the scan, turning it off raises nothing, so Stop stops it here.
-			if (!(RefreshView.IsRefreshing ^= true))
+			RefreshView.IsRefreshing ^= true;
+			if (!RefreshView.IsRefreshing)
 				devices.StopScanning();
 		}
 	}

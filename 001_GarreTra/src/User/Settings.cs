@@ -143,15 +143,15 @@ namespace GarreTra.User
 
             // Manual range is not persisted; every load resets it to the full 0 to 1 span, on the
             // same object, which the Manual page's range slider is bound to.
-            (ManualModeRange.LowerValue, ManualModeRange.UpperValue) = (0, 1);
+            ManualModeRange.LowerValue = 0;
+            ManualModeRange.UpperValue = 1;
 
             // Cleared afterwards so that ordinary assignments notify only on real changes.
             forcePropertyUpdate = false;
         }
 
         /// <summary>
-        /// Restores the defaults of the field initializers. DarkTheme, Speed, ShowWebBrowser and
-        /// ShowPlayer are left as they are.
+        /// DarkTheme, Speed, ShowWebBrowser and ShowPlayer are left as they are.
         /// </summary>
         public void Reset()
         {
@@ -160,9 +160,10 @@ namespace GarreTra.User
             AutoscanBleDevices = true;
             DoHelloStrokes = true;
             ScriptDelay = 0;
-            HandyEnabled = true;
+            HandyEnabled = false;
             HandyKey = null;
-            (ManualModeRange.LowerValue, ManualModeRange.UpperValue) = (0, 1);
+            ManualModeRange.LowerValue = 0;
+            ManualModeRange.UpperValue = 1;
             // Url is stored as an empty string rather than removed, so the getter returns "" and
             // not null after a reset.
             Url = string.Empty;

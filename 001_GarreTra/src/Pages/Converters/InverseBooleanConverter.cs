@@ -6,8 +6,8 @@ using Xamarin.Forms.Xaml;
 namespace GarreTra.Pages.Converters
 {
     /// <summary>
-    /// Turns true into false and back. The XAML uses it both as a resource and directly as a
-    /// markup extension, which hands out the converter itself.
+    /// Turns true into false and back. The XAML uses it as a markup extension, which hands out
+    /// the converter itself.
     /// </summary>
     public sealed class InverseBooleanConverter : IValueConverter, IMarkupExtension<IValueConverter>
     {

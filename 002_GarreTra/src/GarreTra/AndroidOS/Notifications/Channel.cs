@@ -6,17 +6,4 @@ namespace GarreTra.AndroidOS.Notifications
         Playback,
         Issue,
     }
-
-    /// <summary>Notification ids on the Issue channel.</summary>
-    public enum IssueChannel
-    {
-        Connectivity,
-        Playback,
-    }
-
-    /// <summary>Notification ids on the Playback channel.</summary>
-    public enum PlaybackChannel
-    {
-        Funscript,
-    }
 }

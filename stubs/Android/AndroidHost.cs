@@ -88,14 +88,6 @@ namespace Android
         public static Task DeliverIntentAsync(Activity activity, Intent intent) =>
             MainThreadDispatcher.InvokeAsync(() => activity.PerformNewIntent(intent));
 
-        /// <summary>Pauses the activity (OnPause) if it is resumed.</summary>
-        public static Task PauseAsync(Activity activity) =>
-            MainThreadDispatcher.InvokeAsync(() =>
-            {
-                if (activity.State == ActivityState.Resumed)
-                    activity.PerformPause();
-            });
-
         /// <summary>Sends the activity to the background: OnPause if it is resumed, then OnStop.</summary>
         public static Task StopAsync(Activity activity) =>
             MainThreadDispatcher.InvokeAsync(() => MoveToBack(activity));

@@ -12,8 +12,6 @@ namespace Plugin.BLE.Abstractions.Contracts
     {
         event EventHandler<BluetoothStateChangedArgs> StateChanged;
         BluetoothState State { get; }
-        bool IsAvailable { get; }
-        bool IsOn { get; }
         IAdapter Adapter { get; }
     }
 
@@ -23,8 +21,6 @@ namespace Plugin.BLE.Abstractions.Contracts
         event EventHandler<DeviceEventArgs> DeviceConnected;
         event EventHandler<DeviceEventArgs> DeviceDisconnected;
         event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
-
-        bool IsScanning { get; }
 
         /// <summary>Milliseconds a scan runs unless cancelled first.</summary>
         int ScanTimeout { get; set; }
@@ -61,8 +57,6 @@ namespace Plugin.BLE.Abstractions.Contracts
 
     public interface ICharacteristic
     {
-        Guid Id { get; }
-
         Task<bool> WriteAsync(byte[] data, CancellationToken cancellationToken = default);
     }
 }

@@ -41,7 +41,6 @@ namespace Plugin.BLE
             get { lock (gate) return state; }
         }
 
-        public bool IsAvailable => State != BluetoothState.Unavailable;
         public bool IsOn => State == BluetoothState.On;
 
         IAdapter IBluetoothLE.Adapter => Adapter;
@@ -59,7 +58,7 @@ namespace Plugin.BLE
             }
 
             Console.WriteLine($"[BLE] Bluetooth {oldState} -> {newState}");
-            SimulatedAdapter.Raise(StateChanged, this, new BluetoothStateChangedArgs(oldState, newState));
+            SimulatedAdapter.Raise(StateChanged, this, new BluetoothStateChangedArgs(newState));
             if (newState != BluetoothState.On)
                 Adapter.OnBluetoothOff();
         }
@@ -76,11 +75,6 @@ namespace Plugin.BLE
         public event EventHandler<DeviceEventArgs> DeviceConnected;
         public event EventHandler<DeviceEventArgs> DeviceDisconnected;
         public event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
-
-        public bool IsScanning
-        {
-            get { lock (gate) return scan != null; }
-        }
 
         public int ScanTimeout { get; set; } = 10000;
 
@@ -178,7 +172,7 @@ namespace Plugin.BLE
             else if (simulated.State != DeviceState.Connected)
             {
                 // Disconnected (or the connection lost) while connecting.
-                throw new DeviceConnectionException(simulated.Id, simulated.Name, "The connect was aborted.");
+                throw new DeviceConnectionException("The connect was aborted.");
             }
         }
 
@@ -199,7 +193,7 @@ namespace Plugin.BLE
                 return false;
             device.SetState(DeviceState.Disconnected);
             Console.WriteLine($"[BLE] connection lost to {device.Name}: {reason}");
-            Raise(DeviceConnectionLost, this, new DeviceErrorEventArgs { Device = device, ErrorMessage = reason });
+            Raise(DeviceConnectionLost, this, new DeviceErrorEventArgs { Device = device });
             return true;
         }
 
@@ -217,13 +211,13 @@ namespace Plugin.BLE
             if (state != BluetoothState.On)
             {
                 device.SetState(DeviceState.Disconnected);
-                throw new DeviceConnectionException(device.Id, device.Name, $"Cannot connect: Bluetooth is {state}.");
+                throw new DeviceConnectionException($"Cannot connect: Bluetooth is {state}.");
             }
 
             if (!device.IsPresent)
             {
                 device.SetState(DeviceState.Disconnected);
-                throw new DeviceConnectionException(device.Id, device.Name, "Cannot connect: the device is out of range.");
+                throw new DeviceConnectionException("Cannot connect: the device is out of range.");
             }
         }
 

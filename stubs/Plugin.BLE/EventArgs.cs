@@ -11,18 +11,15 @@ namespace Plugin.BLE.Abstractions.EventArgs
 
     public class DeviceErrorEventArgs : DeviceEventArgs
     {
-        public string ErrorMessage { get; set; }
     }
 
     public class BluetoothStateChangedArgs : global::System.EventArgs
     {
-        public BluetoothStateChangedArgs(BluetoothState oldState, BluetoothState newState)
+        public BluetoothStateChangedArgs(BluetoothState newState)
         {
-            OldState = oldState;
             NewState = newState;
         }
 
-        public BluetoothState OldState { get; }
         public BluetoothState NewState { get; }
     }
 }

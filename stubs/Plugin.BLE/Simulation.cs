@@ -2,11 +2,10 @@
 // CrossBluetoothLE.Current.Adapter, and the calls a test makes to control them.
 //  - Peripherals come from the environment variable BLE_DEVICES, advertised names separated by ';'
 //    (e.g. BLE_DEVICES="KEON;LVS-Edge01"), read once when the simulator is first used, and from
-//    BleSimulator.AddPeripheral. An entry may list the GATT services the peripheral reports to
-//    GetServicesAsync after '=' and separated by ',' (e.g. "PowerBlow=00001400-0000-1000-8000-00805f9b34fb").
+//    BleSimulator.AddPeripheral.
 //  - Every service and characteristic asked for by id exists: it is made on first request, and the
 //    same id gives the same instance.
-//  - Each successful write is kept (a copy) on its characteristic and, in order, on its device, and is
+//  - Each successful write is kept (a copy), in order, on its device, and is
 //    printed as "[BLE] <device name> <characteristic id> <- <hex bytes>". A write while the device is
 //    not connected throws, as a failed GATT write does, and is not kept.
 //  - Rssi reads the value set on the device (-60 until set).
@@ -32,14 +31,9 @@ namespace Plugin.BLE
             var entries = Environment.GetEnvironmentVariable(DevicesVariable) ?? string.Empty;
             foreach (var entry in entries.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                var parts = entry.Split(new[] { '=' }, 2);
-                var name = parts[0].Trim();
-                if (name.Length == 0)
-                    continue;
-                var services = parts.Length > 1
-                    ? parts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(s => Guid.Parse(s.Trim())).ToArray()
-                    : Array.Empty<Guid>();
-                AddPeripheral(name, services);
+                var name = entry.Trim();
+                if (name.Length > 0)
+                    AddPeripheral(name);
             }
         }
 
@@ -51,9 +45,6 @@ namespace Plugin.BLE
         {
             get { lock (peripherals) return peripherals.ToArray(); }
         }
-
-        /// <summary>The first peripheral in range with this advertised name, or null.</summary>
-        public static SimulatedDevice Find(string name) => Peripherals.FirstOrDefault(d => d.Name == name);
 
         /// <summary>
         /// Brings a peripheral with this advertised name into range (a running scan discovers it).
@@ -91,13 +82,6 @@ namespace Plugin.BLE
             Console.WriteLine($"[BLE] peripheral {simulated.Name} out of range");
             CrossBluetoothLE.Instance.Adapter.LoseConnection(simulated, "The device went out of range.");
             return true;
-        }
-
-        /// <summary>Takes every peripheral (BLE_DEVICES ones too) out of range.</summary>
-        public static void RemoveAll()
-        {
-            foreach (var device in Peripherals)
-                RemovePeripheral(device);
         }
 
         /// <summary>Sets CrossBluetoothLE.Current.State, raising StateChanged when it changes.</summary>
@@ -171,14 +155,11 @@ namespace Plugin.BLE
             get { lock (gate) return writes.ToArray(); }
         }
 
-        /// <summary>Forgets the kept writes of the device and of all its characteristics.</summary>
+        /// <summary>Forgets the kept writes of the device.</summary>
         public void ClearWrites()
         {
             lock (gate)
                 writes.Clear();
-            foreach (var service in Services)
-                foreach (var characteristic in service.Characteristics)
-                    characteristic.ClearWrites();
         }
 
         /// <summary>The service with this id, made on first request.</summary>
@@ -256,12 +237,6 @@ namespace Plugin.BLE
 
         public SimulatedDevice Device { get; }
 
-        /// <summary>The characteristics made so far, in the order made.</summary>
-        public IReadOnlyList<SimulatedCharacteristic> Characteristics
-        {
-            get { lock (characteristics) return characteristics.ToArray(); }
-        }
-
         /// <summary>The characteristic with this id, made on first request.</summary>
         public SimulatedCharacteristic Characteristic(Guid id)
         {
@@ -287,8 +262,6 @@ namespace Plugin.BLE
 
     public sealed class SimulatedCharacteristic : ICharacteristic
     {
-        private readonly List<byte[]> writes = new List<byte[]>();
-
         internal SimulatedCharacteristic(SimulatedService service, Guid id)
         {
             Service = service;
@@ -298,19 +271,6 @@ namespace Plugin.BLE
         public Guid Id { get; }
 
         public SimulatedService Service { get; }
-
-        /// <summary>Copies of the bytes written, oldest first.</summary>
-        public IReadOnlyList<byte[]> Writes
-        {
-            get { lock (writes) return writes.ToArray(); }
-        }
-
-        /// <summary>Forgets the writes kept on this characteristic (not those kept on its device).</summary>
-        public void ClearWrites()
-        {
-            lock (writes)
-                writes.Clear();
-        }
 
         public Task<bool> WriteAsync(byte[] data, CancellationToken cancellationToken = default)
         {
@@ -326,10 +286,7 @@ namespace Plugin.BLE
                 throw new InvalidOperationException($"[{device.Name}] Gatt write characteristic FAILED: not connected.");
             }
 
-            var copy = (byte[])data.Clone();
-            lock (writes)
-                writes.Add(copy);
-            device.RecordWrite(Id, copy);
+            device.RecordWrite(Id, (byte[])data.Clone());
             Console.WriteLine($"[BLE] {device.Name} {Id} <- {hex}");
             return Task.FromResult(true);
         }

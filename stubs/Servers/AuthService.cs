@@ -6,8 +6,7 @@ using Microsoft.AspNetCore.Http;
 namespace GarreTra.Stubs.Servers;
 
 /// <summary>One sign-in as the service saw it.</summary>
-public sealed record SignIn(string Kind, string? Login, string? ProxyIp, string? UniqueId, string? DeviceName,
-    string? HmdType, int UserStatus, int Access);
+public sealed record SignIn(string Kind, string? Login, string? ProxyIp, string? HmdType, int Access);
 
 internal sealed class AuthService
 {
@@ -107,8 +106,7 @@ internal sealed class AuthService
             };
         }
 
-        var signIn = new SignIn(kind, account?.Login, Field("proxy_ip"), Field("uniqueId"), Field("deviceName"),
-            Field("hmdType"), userStatus, access);
+        var signIn = new SignIn(kind, account?.Login, Field("proxy_ip"), Field("hmdType"), access);
         lock (signIns) signIns.Add(signIn);
         log($"sign-in by {kind} as {account?.Login ?? "(no account)"} from proxy_ip {signIn.ProxyIp} ({signIn.HmdType}): userStatus {userStatus}, access {access}");
         return Results.Json(answer);

@@ -14,7 +14,6 @@ internal sealed class CertificateAuthority
 
     public static string Folder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".garretra-stubs");
     public string CaFile => Path.Combine(Folder, "ca.crt");
-    public X509Certificate2 Certificate => ca;
 
     public CertificateAuthority()
     {

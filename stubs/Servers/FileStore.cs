@@ -1,5 +1,5 @@
 // Stands in for the file store https://rest.s3for.me that HandyScriptUploader puts CSVs into: PUT checks the
-// "AWS key:signature" header (HMAC-SHA1 over the S3 string to sign) and keeps the body, GET returns it.
+// "AWS key:signature" header (HMAC-SHA1 over the S3 string to sign) and keeps the body for the Handy cloud.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
@@ -36,9 +36,4 @@ internal sealed class FileStore(ServersData data)
         files[path] = body.ToArray();
         return Results.Ok();
     }
-
-    public IResult Get(HttpRequest request) =>
-        Get(request.Path.Value ?? "/") is { } body
-            ? Results.Bytes(body, "text/csv")
-            : Results.Text("<Error><Code>NoSuchKey</Code></Error>", "application/xml", statusCode: 404);
 }

@@ -38,8 +38,6 @@ public sealed class Scene
 
 public sealed class SceneScript
 {
-    [System.Text.Json.Serialization.JsonPropertyName("_id")]
-    public int Id { get; set; }
     public string Title { get; set; } = "";
     public string Link { get; set; } = "";
 }

@@ -52,11 +52,10 @@ public sealed class StubServers : IAsyncDisposable
     /// <summary>The simulated Handy for a connection key, or null for a key the cloud does not know.</summary>
     public HandyDevice? GetHandy(string key) => handy.Get(key);
 
-    /// <summary>Starts the hosts and the proxy (port 0: a free one). Each request served is written to log
-    /// (Console.Out when null).</summary>
-    public static async Task<StubServers> StartAsync(int proxyPort = 0, TextWriter? log = null)
+    /// <summary>Starts the hosts and the proxy (port 0: a free one). Each request served is written to the console.</summary>
+    public static async Task<StubServers> StartAsync(int proxyPort = 0)
     {
-        log ??= Console.Out;
+        var log = Console.Out;
         void Log(string line) { lock (log) log.WriteLine("[servers] " + line); }
 
         var ca = new CertificateAuthority();
@@ -81,9 +80,8 @@ public sealed class StubServers : IAsyncDisposable
         });
         app.MapPost("/api_auth/login", auth.LoginAsync).RequireHost("auth-service.example");
         app.MapPost("/api_scripts/getListByScene", catalogue.GetListBySceneAsync).RequireHost("api.garretra.com");
-        app.MapGet("/scripts/{file}", catalogue.GetScript).RequireHost("garretra.com", "www.garretra.com");
+        app.MapGet("/scripts/{file}", catalogue.GetScript).RequireHost("garretra.com");
         app.MapPut("/{bucket}/{**key}", store.PutAsync).RequireHost("rest.s3for.me");
-        app.MapGet("/{bucket}/{**key}", (HttpRequest r) => store.Get(r)).RequireHost("rest.s3for.me");
         app.MapGet("/api/v1/{key}/{command}", (string key, string command, HttpRequest r) => handy.Handle(key, command, r))
             .RequireHost("www.handyfeeling.com");
 

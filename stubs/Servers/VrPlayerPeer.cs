@@ -96,8 +96,6 @@ public sealed class VrPlayerPeer : IDisposable
         return root.GetProperty("funscriptCryptoKey").GetString()!;
     }
 
-    public bool IsPlaying { get { lock (clock) { Advance(); return playing; } } }
-
     /// <summary>The playback position in seconds.</summary>
     public double Position { get { lock (clock) { Advance(); return basePosition; } } }
 

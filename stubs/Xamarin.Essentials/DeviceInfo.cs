@@ -11,7 +11,7 @@ namespace Xamarin.Essentials
         public static DevicePlatform Platform => DevicePlatform.Android;
     }
 
-    public readonly struct DevicePlatform : IEquatable<DevicePlatform>
+    public readonly struct DevicePlatform
     {
         private readonly string name;
 
@@ -19,14 +19,6 @@ namespace Xamarin.Essentials
 
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
 
-        public static DevicePlatform Create(string name) => new DevicePlatform(name);
-
-        public bool Equals(DevicePlatform other) => string.Equals(name, other.name);
-        public override bool Equals(object obj) => obj is DevicePlatform other && Equals(other);
-        public override int GetHashCode() => name?.GetHashCode() ?? 0;
         public override string ToString() => name ?? string.Empty;
-
-        public static bool operator ==(DevicePlatform left, DevicePlatform right) => left.Equals(right);
-        public static bool operator !=(DevicePlatform left, DevicePlatform right) => !left.Equals(right);
     }
 }

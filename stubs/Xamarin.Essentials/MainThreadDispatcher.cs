@@ -16,9 +16,6 @@ namespace Xamarin.Essentials
         private static readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
         private static readonly Thread thread = Start();
 
-        /// <summary>The dispatcher ("main") thread.</summary>
-        public static Thread Thread => thread;
-
         public static bool IsDispatcherThread => global::System.Threading.Thread.CurrentThread == thread;
 
         /// <summary>Raised on the dispatcher thread with an exception that escaped a posted action.</summary>

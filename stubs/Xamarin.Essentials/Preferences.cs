@@ -22,12 +22,6 @@ namespace Xamarin.Essentials
                 values.Remove(key);
         }
 
-        public static void Clear()
-        {
-            lock (values)
-                values.Clear();
-        }
-
         public static string Get(string key, string defaultValue) => Read(key, defaultValue);
         public static bool Get(string key, bool defaultValue) => Read(key, defaultValue);
         public static int Get(string key, int defaultValue) => Read(key, defaultValue);

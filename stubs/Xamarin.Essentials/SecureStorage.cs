@@ -34,12 +34,6 @@ namespace Xamarin.Essentials
                 return values.Remove(key);
         }
 
-        public static void RemoveAll()
-        {
-            lock (values)
-                values.Clear();
-        }
-
         private static void CheckKey(string key)
         {
             if (string.IsNullOrWhiteSpace(key))

@@ -1,19 +1,15 @@
 // Stand-in for Android.App.Notification: what a built notification shows (channel, title, text, sub
-// text, small icon, progress, ongoing), readable by tests; NotificationCompat.Builder builds it.
-using AndroidX.Core.Graphics.Drawable;
-
+// text, progress, ongoing), readable by tests; NotificationCompat.Builder builds it.
 namespace Android.App
 {
     public sealed class Notification
     {
-        internal Notification(string channelId, string title, string text, string subText, IconCompat smallIcon,
-            int progressMax, int progress, bool progressIndeterminate, bool ongoing)
+        internal Notification(string channelId, string title, string text, string subText, int progressMax, int progress, bool progressIndeterminate, bool ongoing)
         {
             ChannelId = channelId;
             Title = title;
             Text = text;
             SubText = subText;
-            SmallIcon = smallIcon;
             ProgressMax = progressMax;
             Progress = progress;
             ProgressIndeterminate = progressIndeterminate;
@@ -24,7 +20,6 @@ namespace Android.App
         public string Title { get; }
         public string Text { get; }
         public string SubText { get; }
-        public IconCompat SmallIcon { get; }
         public int ProgressMax { get; }
         public int Progress { get; }
         public bool ProgressIndeterminate { get; }

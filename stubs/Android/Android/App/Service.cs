@@ -46,7 +46,5 @@ namespace Android.App
 
     public enum StartCommandFlags
     {
-        Redelivery = 1,
-        Retry = 2,
     }
 }

@@ -14,7 +14,6 @@ namespace AndroidX.Core.App
             private string title;
             private string text;
             private string subText;
-            private IconCompat smallIcon;
             private int progressMax;
             private int progress;
             private bool progressIndeterminate;
@@ -43,11 +42,7 @@ namespace AndroidX.Core.App
                 return this;
             }
 
-            public Builder SetSmallIcon(IconCompat icon)
-            {
-                smallIcon = icon;
-                return this;
-            }
+            public Builder SetSmallIcon(IconCompat icon) => this;
 
             public Builder SetProgress(int max, int progress, bool indeterminate)
             {
@@ -64,7 +59,7 @@ namespace AndroidX.Core.App
             }
 
             public Notification Build() =>
-                new Notification(channelId, title, text, subText, smallIcon, progressMax, progress, progressIndeterminate, ongoing);
+                new Notification(channelId, title, text, subText, progressMax, progress, progressIndeterminate, ongoing);
         }
     }
 }

@@ -61,5 +61,34 @@ namespace GarreTra.Tests
                 Preferences.Remove("Tests.Range");
             }
         }
+
+        [Fact]
+        public void Settings_keep_what_is_assigned_or_saved_before_their_first_read_and_read_what_was_stored()
+        {
+            Preferences.Set("Tests.Toggle", true);
+            Preferences.Set("Tests.Pair.Lower", 0.2);
+            Preferences.Set("Tests.Pair.Upper", 0.6);
+            Preferences.Set(nameof(Settings.ShowWebBrowser), false);
+            try
+            {
+                var toggle = new ToggleSetting("Tests.Toggle", "Toggle", string.Empty, true);
+                toggle.Value = false;
+                Assert.False(toggle.Value);
+
+                new LowerUpperDoubleSetting("Tests.Pair", "Pair", string.Empty, 0, 1).SaveValue();
+                Assert.Equal((0.2, 0.6), (Preferences.Get("Tests.Pair.Lower", 0d), Preferences.Get("Tests.Pair.Upper", 0d)));
+                var pair = new LowerUpperDoubleSetting("Tests.Pair", "Pair", string.Empty, 0, 1) { UpperValue = 0.9 };
+                Assert.Equal((0.2, 0.9), (pair.LowerValue, pair.UpperValue));
+
+                Assert.False(new Settings().ShowWebBrowser);
+            }
+            finally
+            {
+                Preferences.Remove("Tests.Toggle");
+                Preferences.Remove("Tests.Pair.Lower");
+                Preferences.Remove("Tests.Pair.Upper");
+                Preferences.Remove(nameof(Settings.ShowWebBrowser));
+            }
+        }
     }
 }

@@ -41,9 +41,13 @@ namespace GarreTra.User
                 }
                 return value;
             }
-            // Setting Value does not mark the setting initialized; a later first get would
-            // overwrite it with the stored value.
-            set => SetProperty(ref this.value, value);
+            // The stored value is loaded first, so a later first get does not overwrite the
+            // assigned one and the change is compared with what was stored.
+            set
+            {
+                _ = Value;
+                SetProperty(ref this.value, value);
+            }
         }
 
         public Type ValueType => typeof(TValue);
@@ -254,7 +258,12 @@ namespace GarreTra.User
                 InitializeValues();
                 return upperValue;
             }
-            set => SetProperty(ref upperValue, value, includeStackTrace: true);
+            set
+            {
+                // Loaded first, so the first read does not overwrite the assigned value.
+                InitializeValues();
+                SetProperty(ref upperValue, value, includeStackTrace: true);
+            }
         }
 
         public double LowerValue
@@ -264,7 +273,11 @@ namespace GarreTra.User
                 InitializeValues();
                 return lowerValue;
             }
-            set => SetProperty(ref lowerValue, value, includeStackTrace: true);
+            set
+            {
+                InitializeValues();
+                SetProperty(ref lowerValue, value, includeStackTrace: true);
+            }
         }
 
         private void InitializeValues()
@@ -296,8 +309,8 @@ namespace GarreTra.User
 
         public void SaveValue()
         {
-            // Like the setters, this does not trigger loading, so saving before any read writes
-            // the unloaded backing fields.
+            // Loaded first, so saving before any read writes the stored values back, not zeros.
+            InitializeValues();
             Preferences.Set(UpperId, upperValue);
             Preferences.Set(LowerId, lowerValue);
         }

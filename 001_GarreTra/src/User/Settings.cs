@@ -30,7 +30,7 @@ namespace GarreTra.User
         /// <summary>
         /// Null means "not yet read"; the getter then loads the stored value once and caches it.
         /// </summary>
-        bool? showWebBrowser = true;
+        bool? showWebBrowser;
         bool? showPlayer;
         string _sessionId = null;
 
@@ -99,9 +99,9 @@ namespace GarreTra.User
 
         public bool ShowWebBrowser
         {
-            // When the backing field is null, the stored value (default false) is read and cached,
+            // When the backing field is null, the stored value (default true) is read and cached,
             // so later getters skip Preferences.
-            get => showWebBrowser ?? (showWebBrowser = Preferences.Get(nameof(ShowWebBrowser), false)).Value;
+            get => showWebBrowser ?? (showWebBrowser = Preferences.Get(nameof(ShowWebBrowser), true)).Value;
             set => SetProperty(ref showWebBrowser, value, action: () => Preferences.Set(nameof(ShowWebBrowser), value));
         }
 

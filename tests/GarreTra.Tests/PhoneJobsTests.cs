@@ -54,6 +54,10 @@ namespace GarreTra.Tests
             var toys = new List<(IBluetoothToy, SimulatedDevice)>();
             try
             {
+                container.StopScanning();
+                await Eventually(() => !container.IsScanning, "no scan");
+                // Two calls at once, as a lost toy's two events make, start one scan, which Stop stops.
+                container.BeginScanning();
                 container.BeginScanning();
                 await Eventually(() => stop.IsVisible && !scan.IsVisible, "Stop shown while scanning");
                 await OnMain(() => stop.SendClicked());
@@ -65,9 +69,14 @@ namespace GarreTra.Tests
                 {
                     app.Get<Settings>().DoHelloStrokes = name == "LVS-Edge01";
                     var device = BleSimulator.AddPeripheral(name);
-                    if (scan.IsVisible)
-                        await OnMain(() => scan.SendClicked());
                     var toy = container.Toys.OfType<IBluetoothToy>().Single(t => t.CanConnect(device));
+                    if (scan.IsVisible)
+                    {
+                        // Stopped, nothing that comes into range connects until Scan.
+                        await Task.Delay(300);
+                        Assert.Equal(DeviceState.Disconnected, toy.State);
+                        await OnMain(() => scan.SendClicked());
+                    }
                     toys.Add((toy, device));
                     await Eventually(() => toy.State == DeviceState.Connected, name + " connected");
                     Assert.True(container.IsScanning && stop.IsVisible && !scan.IsVisible);
@@ -108,7 +117,7 @@ namespace GarreTra.Tests
                 await Eventually(() => !container.IsScanning, "the scan stopped");
                 BleSimulator.LoseConnection(device);
                 await Eventually(() => container.IsScanning, "a new scan");
-                await Eventually(() => keon.State == DeviceState.Connected, "the KEON back");
+                await Eventually(() => device.State == DeviceState.Connected && keon.State == DeviceState.Connected, "the KEON back");
 
                 // A lost Lovense toy, whose advertised name is not its Name, moves behind the toys with a signal.
                 var (hush, hushDevice) = await app.ConnectAsync<LovenseHush>("LVS-Z22");
@@ -237,6 +246,8 @@ namespace GarreTra.Tests
 
                 await OnMain(() => pause.SendClicked());
                 await Eventually(() => !manual.IsRunning && play.IsVisible, "the manual player paused");
+                // Pausing stops the rotator too.
+                await Eventually(() => Hex(cycloneDevice.Writes.Last().Data) == "01 01 00", "the Cyclone stopped");
 
                 var banner = page.FindByName<Frame>("ManualModeLock");
                 Assert.False(banner.IsVisible);

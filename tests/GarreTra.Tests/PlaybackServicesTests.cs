@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using GarreTra.Commands;
@@ -8,7 +9,10 @@ using GarreTra.Player;
 using GarreTra.Source;
 using GarreTra.Toys;
 using GarreTra.Toys.Platforms;
+using Plugin.BLE;
+using Plugin.BLE.Abstractions;
 using Xunit;
+using static GarreTra.Tests.TestSupport;
 
 namespace GarreTra.Tests
 {
@@ -84,6 +88,32 @@ namespace GarreTra.Tests
 
             unity.Reset();
             Assert.Same(page, active.Funscript);
+        }
+
+        [Fact]
+        public async Task Script_player_stops_the_connected_toys_when_the_script_goes_past_one_whose_link_dropped()
+        {
+            var web = app.Get<WebPlayerSource>();
+            var (edge, edgeDevice) = await app.ConnectAsync<LovenseEdge>("LVS-Edge01");
+            var (cyclone, cycloneDevice) = await app.ConnectAsync<VorzeCycloneSa>("CycSA");
+            try
+            {
+                await edge.VibrateAsync(0.5);
+                await cyclone.RotateAsync(0.5);
+                // The Cyclone goes out of range: the toy learns it only when its stop fails.
+                BleSimulator.RemovePeripheral(cycloneDevice);
+                web.SetFunscript(Script("page"));
+                web.Reset();
+
+                await Eventually(() => Encoding.ASCII.GetString(edgeDevice.Writes.Last().Data) == "Vibrate:0;" && cyclone.State == DeviceState.Disconnected,
+                    "the Edge stopped and the Cyclone's loss seen");
+            }
+            finally
+            {
+                web.Reset();
+                await AppFixture.ReleaseAsync(edge, edgeDevice);
+                await AppFixture.ReleaseAsync(cyclone, cycloneDevice);
+            }
         }
 
         [Fact]

@@ -45,9 +45,11 @@ namespace GarreTra.Player
             strokerLoop = new ContinuousTask(StrokerLoopAsync, nameof(FunscriptPlayer) + "." + nameof(StrokerLoopAsync));
             vibratorLoop = new ContinuousTask(VibratorLoopAsync, nameof(FunscriptPlayer) + "." + nameof(VibratorLoopAsync));
 
-            vibrators = this.toysContainer.Toys.OfType<IVibratingToy>();
-            rotators = this.toysContainer.Toys.OfType<IRotatingToy>();
-            strokers = this.toysContainer.Toys.OfType<IStrokingToy>();
+            // Taken once: the container only reorders its toys, and a reorder while a loop awaits a
+            // toy would break the loop's enumeration.
+            vibrators = this.toysContainer.Toys.OfType<IVibratingToy>().ToList();
+            rotators = this.toysContainer.Toys.OfType<IRotatingToy>().ToList();
+            strokers = this.toysContainer.Toys.OfType<IStrokingToy>().ToList();
 
             this.activePlayer.PropertyChanged += ActivePlayerOnPropertyChanged;
         }
@@ -111,11 +113,18 @@ namespace GarreTra.Player
         private async Task StopAllToys()
         {
             await Task.Delay(200);
-            foreach (IToy toy in toysContainer.Toys)
+            foreach (IToy toy in toysContainer.Toys.ToList())
             {
                 if (toy.State == Plugin.BLE.Abstractions.DeviceState.Connected)
                 {
-                    await toy.StopAsync();
+                    try
+                    {
+                        await toy.StopAsync();
+                    }
+                    catch (Exception)
+                    {
+                        // A toy whose link dropped fails its stop; the others are still stopped.
+                    }
                 }
             }
         }
@@ -148,6 +157,7 @@ namespace GarreTra.Player
 
         public void Dispose()
         {
+            activePlayer.PropertyChanged -= ActivePlayerOnPropertyChanged;
             strokerLoop.Dispose();
             vibratorLoop.Dispose();
             OnPropertyChanged(nameof(IsRunning));
@@ -248,7 +258,10 @@ namespace GarreTra.Player
                     }
                 }
 
-                lastMove = move;
+                lock (timeLock)
+                {
+                    lastMove = move;
+                }
             }
             else
                 await Task.Delay(100, token);
@@ -269,7 +282,11 @@ namespace GarreTra.Player
                     return;
 
                 bool isMoving = true;
-                TimedPositionDelta move = lastMove ?? default;
+                TimedPositionDelta move;
+                lock (timeLock)
+                {
+                    move = lastMove ?? default;
+                }
 
                 if (move == default || move.Duration > TimeSpan.FromSeconds(5)
                                     || (move.Duration > TimeSpan.FromSeconds(1) && move.AbsDistance < 0.1)

@@ -49,9 +49,11 @@ namespace GarreTra.Toys
             strokerLoop = new ContinuousTask(MoveStrokers, "ManualPlayer.MoveStrokers");
             vibratorLoop = new ContinuousTask(MoveVibrators, "ManualPlayer.MoveVibrators");
             stopwatch = Stopwatch.StartNew();
-            this.vibrators = devices.Toys.OfType<IVibratingToy>();
-            this.strokers = devices.Toys.OfType<IStrokingToy>();
-            this.rotators = devices.Toys.OfType<IRotatingToy>();
+            // Taken once: the container only reorders its toys, and a reorder while a loop awaits a
+            // toy would break the loop's enumeration.
+            this.vibrators = devices.Toys.OfType<IVibratingToy>().ToList();
+            this.strokers = devices.Toys.OfType<IStrokingToy>().ToList();
+            this.rotators = devices.Toys.OfType<IRotatingToy>().ToList();
         }
 
         public string Name => nameof(ManualPlayer);
@@ -89,8 +91,14 @@ namespace GarreTra.Toys
 
         async Task StopAllToys()
         {
-            foreach (var toy in vibrators)
-                await toy.StopAsync();
+            foreach (var toy in vibrators.Concat<IToy>(strokers).Concat(rotators))
+            {
+                try
+                {
+                    await toy.StopAsync();
+                }
+                catch (Exception) { }
+            }
         }
 
         public void Dispose()

@@ -28,6 +28,7 @@ namespace GarreTra.Toys
         private readonly Settings settings;
 
         private CancellationTokenSource? scanCancellationToken;
+        private readonly object scanLock = new object();
 
         /// <summary>
         /// One process-wide adapter, so the timeout and scan mode set in the constructor apply to
@@ -88,8 +89,12 @@ namespace GarreTra.Toys
 
         private async Task RefreshToysAsync()
         {
-            // Refresh all toys to pick up differences in battery and signal strength.
-            foreach (var toy in this.Toys.OfType<IBluetoothToy>())
+            // Refresh all toys to pick up differences in battery and signal strength. The list is
+            // copied first, because a toy that connects or drops is moved while a refresh awaits.
+            IBluetoothToy[] toys;
+            lock (this.Toys)
+                toys = this.Toys.OfType<IBluetoothToy>().ToArray();
+            foreach (var toy in toys)
             {
                 // Refreshes run one after another, so a slow toy delays the rest of the pass.
                 await toy.RefreshAsync();
@@ -123,7 +128,10 @@ namespace GarreTra.Toys
 
         public async Task MoveToysToBaseAsync()
         {
-            foreach (var toy in this.Toys.OfType<IStrokingToy>())
+            IStrokingToy[] strokers;
+            lock (this.Toys)
+                strokers = this.Toys.OfType<IStrokingToy>().ToArray();
+            foreach (var toy in strokers)
             {
                 if (toy.State == DeviceState.Connected)
                 {
@@ -134,31 +142,40 @@ namespace GarreTra.Toys
 
         public void BeginScanning()
         {
-            // Only one scan at a time; a second call while scanning does nothing.
-            if (IsScanning)
-                return;
+            lock (scanLock)
+            {
+                // Only one scan at a time; a second call while scanning does nothing.
+                if (IsScanning)
+                    return;
 
-            // Fire and forget: the caller never awaits the scan, and IsScanning is only set once
-            // ScanTask runs, so two quick calls can both start a scan.
+                // Set here, not in ScanTask, so that a second call right after this one, such as
+                // the lost and disconnected events of one toy, starts no second scan.
+                IsScanning = true;
+                scanCancellationToken = new CancellationTokenSource();
+            }
+
+            // Fire and forget: the caller never awaits the scan.
             Task.Run(ScanTask);
         }
 
         public void StopScanning()
         {
-            // The token source is only non-null while ScanTask is inside its using block, which is
-            // when IsScanning is true.
-            if (IsScanning)
-                scanCancellationToken!.Cancel();
+            // The token source is only non-null while IsScanning is true; both change together
+            // under the lock.
+            lock (scanLock)
+            {
+                if (IsScanning)
+                    scanCancellationToken!.Cancel();
+            }
         }
 
         private async Task ScanTask()
         {
-            using (scanCancellationToken = new CancellationTokenSource())
+            using (var scanCancellation = scanCancellationToken!)
             {
-                var token = scanCancellationToken.Token;
+                var token = scanCancellation.Token;
                 try
                 {
-                    IsScanning = true;
                     // Cancellation and scan failures are swallowed so a background scan never
                     // surfaces an exception; IsScanning is always cleared in finally.
                     await Adapter.StartScanningForDevicesAsync(null, null, false, token);
@@ -169,12 +186,15 @@ namespace GarreTra.Toys
                 { }
                 finally
                 {
-                    IsScanning = false;
+                    // Cleared before disposal so UpdateToyWithDevice stops using the source and
+                    // falls back to its own timeout.
+                    lock (scanLock)
+                    {
+                        IsScanning = false;
+                        scanCancellationToken = null;
+                    }
                 }
             }
-            // Cleared after disposal so UpdateToyWithDevice stops using a disposed source and
-            // falls back to its own timeout.
-            scanCancellationToken = null;
         }
 
         // Connect to compatibile devices.

@@ -207,6 +207,8 @@ namespace GarreTra.Toys.Base
             DeviceId = device.Id;
             DeviceService = service;
             DeviceWrite = write;
+            // A new link has had no write yet, so its first command is never skipped as a repeat.
+            LastBuffer = Array.Empty<byte>();
 
             // Refresh must come before the hook so State is Connected when subclasses start
             // writing.

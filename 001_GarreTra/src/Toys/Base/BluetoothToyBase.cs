@@ -44,10 +44,20 @@ namespace GarreTra.Toys.Base
 
             await ConnectDeviceAsync(device, ct);
 
-            var mainService = await GetServiceAsync(device, ServiceGuid, ct);
-            var writeChar = await GetCharacteristicAsync(device, mainService, WriteGuid);
+            try
+            {
+                var mainService = await GetServiceAsync(device, ServiceGuid, ct);
+                var writeChar = await GetCharacteristicAsync(device, mainService, WriteGuid);
 
-            await OnDeviceConnectedAsync(device, mainService, writeChar);
+                await OnDeviceConnectedAsync(device, mainService, writeChar);
+            }
+            catch (Exception)
+            {
+                // A connect that fails once the link is up lets the device go again, so it is not
+                // left connected unused.
+                await CrossBluetoothLE.Current.Adapter.DisconnectDeviceAsync(device);
+                throw;
+            }
         }
     }
 }

@@ -4,11 +4,14 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Android;
 using Android.Content;
 using Android.Webkit;
+using GarreTra.Commands;
 using GarreTra.Controls;
 using GarreTra.Pages;
 using GarreTra.Player;
@@ -151,6 +154,15 @@ namespace GarreTra.Tests
                 await next.Restore();
                 Assert.True(next.LoggedIn);
                 Assert.Equal(("session", "demo"), (app.Servers.SignIns.Last().Kind, app.Servers.SignIns.Last().Login));
+
+                // A listener that fails on the sign-in fails the sign-in instead of leaving it pending.
+                var failing = new Session(app.Get<GarreTra.System.IDevice>(), Settings);
+                failing.UserUpdated += (_, _) => throw new InvalidOperationException("listener failed");
+                await Assert.ThrowsAsync<InvalidOperationException>(() => failing.Login(Session.LoginType.First, "demo", "demo-pass").WaitAsync(TimeSpan.FromSeconds(10)));
+                // Two sign-ins at once, as a deep link opened twice makes, both end.
+                var twice = new Session(app.Get<GarreTra.System.IDevice>(), Settings);
+                await Task.WhenAll(twice.Login(Session.LoginType.First, "demo", "demo-pass"), twice.Login(Session.LoginType.First, "demo", "demo-pass"))
+                    .WaitAsync(TimeSpan.FromSeconds(10));
             }
             finally
             {
@@ -305,6 +317,12 @@ namespace GarreTra.Tests
                 await Session.Login(Session.LoginType.First, "demo", "demo-pass");
                 await ShowPlayerTabAsync();
                 Assert.True(notFound.IsVisible && !playback.IsVisible);
+                // A script link closed after two bytes is let go, so the player's script is read.
+                using (var partial = new TcpClient())
+                {
+                    await partial.ConnectAsync(IPAddress.Loopback, FunscriptReceiver.TCP_PORT);
+                    await partial.GetStream().WriteAsync(new byte[] { 4, 0 });
+                }
                 peer = await StartPeerAsync();
 
                 await Eventually(() => !notFound.IsVisible && connection.IsVisible && playback.IsVisible && Player.FindByName<Label>("FunscriptName").Text == "wave.funscript",
@@ -340,6 +358,9 @@ namespace GarreTra.Tests
             try
             {
                 await Eventually(() => app.Get<TimeSyncClient>().IsConnected, "the player in sync", 10000);
+                // A commands link that is closed at once is let go, so the player's next one is read.
+                using (var closed = new TcpClient())
+                    await closed.ConnectAsync(IPAddress.Loopback, new VrPlayerOptions().CommandsPort);
 
                 await peer.SendCommandsAsync(new PlayerCommands(true, false, false, false));
                 await Eventually(() => keonDevice.Writes.Any(w => Hex(w.Data) == "03 00 19 00"), "the stroker sent to base");
@@ -356,6 +377,12 @@ namespace GarreTra.Tests
                 await peer.SendCommandsAsync(new PlayerCommands(false, true, false, false));
                 await Eventually(() => !manual.IsEdgingEnabled, "the commands read");
                 Assert.True(manual.IsRunning && !scriptPlayer.IsRunning);
+
+                // A second receiver cannot listen on the port the app's holds, and does not run.
+                var second = new CommandsReceiverManager(app.Get<CommandsExecuter>(), app.Get<TimeSyncClient>());
+                await second.StartAsync();
+                Assert.False(second.IsRunning);
+                await second.StopAsync();
             }
             finally
             {
@@ -404,6 +431,10 @@ namespace GarreTra.Tests
                 await Eventually(() => !source.IsPlaying, "the page paused");
                 await OnMain(() => Main.CurrentPage = Web);
                 Assert.Equal("vrPlayerSettings.play();", evaluated.Last());
+
+                // A video the page reports without a scene has no script: the one loaded goes.
+                WebView.InvokeAction("VideoId||garretra");
+                await Eventually(() => source.Funscript == null, "the script dropped");
 
                 await AndroidHost.BackPressedAsync(app.Activity);
                 Assert.Equal("https://garretra.com/scenes", Web.Url);

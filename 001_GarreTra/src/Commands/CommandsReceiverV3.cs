@@ -32,12 +32,18 @@ namespace GarreTra.Commands
             try
             {
                 tcpListener.Server.SetSocketOption(
-                    SocketOptionLevel.Socket,
+                    SocketOptionLevel.IP,
                     SocketOptionName.IpTimeToLive,
                     1);
                 tcpListener.Start();
             }
-            catch (Exception) { /* noop */ }
+            catch (Exception e)
+            {
+                // Without a listener no player can connect: the receiver stays stopped, and the
+                // next start tries again.
+                Log.Error($"{Name} failed to listen: {e.Message}", e);
+                return;
+            }
             await base.StartAsync();
         }
 
@@ -83,6 +89,11 @@ namespace GarreTra.Commands
                                 }
                             }
                         }
+                        else if (tcpClient.Client.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0)
+                        {
+                            // Readable with nothing to read: the player closed the connection.
+                            break;
+                        }
                         else
                         {
                             // Nothing to read yet: wait instead of spinning.
@@ -124,6 +135,8 @@ namespace GarreTra.Commands
                 }
                 catch(Exception)
                 {
+                    // Not a command: it is skipped and the messages after it are still read.
+                    return true;
                 }
             }
             

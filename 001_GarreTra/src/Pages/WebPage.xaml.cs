@@ -190,9 +190,9 @@ namespace GarreTra.Pages
                 return;
             }
 
-            // Messages look like "Kind|a|b". Empty fields are removed, so "VideoId||p" leaves only
-            // two entries.
-            var split = data.Split("|", StringSplitOptions.RemoveEmptyEntries);
+            // Messages look like "Kind|a|b". Empty fields are kept, so "VideoId||p" still has three
+            // entries, an empty scene among them.
+            var split = data.Split('|');
             switch(split[0])
             {
                 case "Play":
@@ -202,7 +202,9 @@ namespace GarreTra.Pages
                     Status.OnStop();
                     break;
                 case "Time":
-                    Status.UpdateTime(split[1]);
+                    // A Time message without a value carries no time and is ignored.
+                    if (split.Length > 1 && split[1].Length > 0)
+                        Status.UpdateTime(split[1]);
                     break;
                 case "VideoId":
                     OnVideoChanged(split[1], split[2]);
@@ -224,13 +226,13 @@ namespace GarreTra.Pages
             this.projectId = projectId;
 
             Status.Reset();
+            // The ids and the address are read here, on the main thread, and handed to the load.
             if (!string.IsNullOrWhiteSpace(videoId) && !string.IsNullOrWhiteSpace(projectId))
-                _ = Task.Run(LoadScriptAsync);
+                _ = Task.Run(() => LoadScriptAsync(webViewElement.Uri, videoId, projectId));
         }
 
-        private async Task LoadScriptAsync()
+        private async Task LoadScriptAsync(string url, string videoId, string projectId)
         {
-            string url = webViewElement.Uri;
             if (url is null)
                 return;
 
@@ -292,10 +294,11 @@ namespace GarreTra.Pages
                 }
                 var funscript = Funscript.Deserialize(script.title, stream) ?? throw new Newtonsoft.Json.JsonSerializationException();
                 // Status is touched only on the main thread, because this method runs through
-                // Task.Run.
+                // Task.Run, and only while the page still shows the video the script is for.
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    Status.SetFunscript(funscript);
+                    if (this.videoId == videoId && this.projectId == projectId)
+                        Status.SetFunscript(funscript);
                 });
             }
             catch(Exception)

@@ -42,12 +42,15 @@ namespace GarreTra.Player
         {
             try
             {
-                tcpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, 1);
+                tcpListener.Server.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, 1);
                 tcpListener.Start();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                //ignore
+                // Without a listener no script can arrive: the receiver stays stopped, and the next
+                // start tries again.
+                Log.Error($"{Name} failed to listen: {e.Message}", e);
+                return Task.CompletedTask;
             }
 
             return base.StartAsync();
@@ -125,6 +128,12 @@ namespace GarreTra.Player
                                         }
                                     }
                                 }
+                            }
+                            else if (token.IsCancellationRequested ||
+                                     (tcpClient.Client.Poll(0, SelectMode.SelectRead) && tcpClient.Available == 0))
+                            {
+                                // Stopped, or the player closed the connection before the whole script came.
+                                return;
                             }
 
                             Thread.Sleep(0);

@@ -144,8 +144,9 @@ namespace GarreTra.Player
                         new byte[] {(byte) packetType}, BitConverter.GetBytes(lastSyncPacketKey),
                     }.GetFlatBuffer();
 
-                    await client.SendAsync(data, data.Length, udpEndPoint);
+                    // The send time is taken first: the reply can be handled before the send completes.
                     lastSendTime = stopwatch.Elapsed;
+                    await client.SendAsync(data, data.Length, udpEndPoint);
                 }
                 catch (Exception)
                 {

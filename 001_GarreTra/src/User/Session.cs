@@ -122,8 +122,9 @@ namespace GarreTra.User
         public Task Login(LoginType loginType, string username, string password, bool rememberMe = false)
         {
             // The returned task completes only when the request continuation below finishes, not
-            // when this method returns.
-            loginTask = new TaskCompletionSource<bool>();
+            // when this method returns. The continuation completes this call's own task, also when
+            // a second login has replaced the field meanwhile.
+            var loginTask = this.loginTask = new TaskCompletionSource<bool>();
             try
             {
                 var ipAddress = systemTools.GetIPAddress();
@@ -161,8 +162,8 @@ namespace GarreTra.User
                 }
 
                 // The continuation is not awaited; its result reaches callers only through
-                // loginTask. An exception thrown inside it, such as from a null response, would
-                // leave loginTask incomplete.
+                // loginTask. An exception thrown inside it, such as from a UserUpdated handler,
+                // fails loginTask through the last continuation.
                 SendRequest(formData).ContinueWith(async taskResult =>
                 {
                     if (taskResult.IsFaulted)
@@ -214,7 +215,8 @@ namespace GarreTra.User
                     LoggedIn = true;
                     UserUpdated.Invoke(this, LoggedIn);
                     loginTask.SetResult(LoggedIn);
-                });
+                }).Unwrap().ContinueWith(failed => loginTask.TrySetException(failed.Exception!.InnerExceptions),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (AuthenticationException ex)
             {
@@ -246,13 +248,13 @@ namespace GarreTra.User
         //Method to sent login name and password to endpoint
         private async Task<ApiLoginResponse> SendRequest(Dictionary<string, string> formData)
         {
-            var content = new FormUrlEncodedContent(formData);
-            var client = new HttpClient();
+            using var content = new FormUrlEncodedContent(formData);
+            using var client = new HttpClient();
             client.DefaultRequestHeaders.UserAgent.Clear();
             client.DefaultRequestHeaders.UserAgent.ParseAdd(
                 $"Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/51.0.2704.103 Safari/537.36 GarreTra/2.0.6 ({DeviceInfo.Platform})");
 
-            var responseMessage = await client.PostAsync(LOGIN_URL, content);
+            using var responseMessage = await client.PostAsync(LOGIN_URL, content);
             var responseContent = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);
             var responseObject = JsonConvert.DeserializeObject<ApiLoginResponse>(responseContent);
 

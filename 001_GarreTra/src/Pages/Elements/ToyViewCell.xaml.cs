@@ -96,9 +96,7 @@ namespace GarreTra.Pages.Elements
 		{
 			try
 			{
-				// Notifications raised off the main thread are dropped here, not queued.
-				if (!MainThread.IsMainThread)
-					return;
+				// Notifications come from Bluetooth threads too; the graph is changed on the main thread.
 				var device = (BasicBluetoothToyBase) sender;
 				MainThread.BeginInvokeOnMainThread(() =>
 				{

@@ -37,7 +37,7 @@ namespace GarreTra.Toys.Platforms.Handy
                 using (var handler = new HttpClientHandler())
                 using (var client = new HttpClient(handler))
                 {
-                    var request = new HttpRequestMessage(HttpMethod.Put, url);
+                    using var request = new HttpRequestMessage(HttpMethod.Put, url);
 
                     // Headers are cleared so only Date and the signed headers are sent; the
                     // signature covers exactly these.
@@ -59,7 +59,7 @@ namespace GarreTra.Toys.Platforms.Handy
                     request.Content.Headers.Clear();
 
                     client.Timeout = new TimeSpan(0, 0, ConnectionTimeout); //set time out
-                    var response = await client.SendAsync(request);
+                    using var response = await client.SendAsync(request);
                     if (!response.IsSuccessStatusCode)
                     {
                         // not success, throw exeption 
@@ -106,8 +106,8 @@ namespace GarreTra.Toys.Platforms.Handy
             // the signature.
             var stringToSing = "PUT" + "\n" + "" + "\n" + "" + "\n" + dateTimeString + "\n" + "x-amz-acl:public-read" +
                                "\n" + path;
-            var alg = new HMACSHA1(Encoding.UTF8.GetBytes(Secret));
-            var ms = new MemoryStream(Encoding.UTF8.GetBytes(stringToSing));
+            using var alg = new HMACSHA1(Encoding.UTF8.GetBytes(Secret));
+            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(stringToSing));
 
             return Convert.ToBase64String(alg.ComputeHash(ms));
         }

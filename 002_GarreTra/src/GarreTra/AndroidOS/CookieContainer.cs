@@ -12,13 +12,13 @@ namespace GarreTra.AndroidOS
     {
         /// <summary>
         /// GetCookie returns a single string such as "a=1; sid=xyz". With name "sid" the result is
-        /// "xyz". The result is null when there is no cookie or no segment contains the name.
+        /// "xyz". The result is null when there is no cookie or no segment is named so.
         /// </summary>
         public Task<string> GetSessionId(string url, string name)
         {
             var id = CookieManager.Instance.GetCookie(url);
             string cookieValue = id?
-                .Split(';').FirstOrDefault(x => x.Contains(name))?
+                .Split(';').FirstOrDefault(x => x.Trim().StartsWith(name + "="))?
                 .Split('=')
                 .LastOrDefault();
 

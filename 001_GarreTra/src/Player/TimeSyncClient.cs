@@ -191,8 +191,21 @@ namespace GarreTra.Player
             }
             finally
             {
-                BeginUdpReceive();
+                try
+                {
+                    BeginUdpReceive();
+                }
+                catch (ObjectDisposedException)
+                {
+                    // disposed: the socket is closed and is not read again
+                }
             }
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            client.Close();
         }
     }
 }

@@ -168,7 +168,7 @@ namespace GarreTra.User
                 {
                     if (taskResult.IsFaulted)
                     {
-                        loginTask.SetException(taskResult.Exception);
+                        loginTask.SetException(new AuthenticationException("Unexpected error", taskResult.Exception.InnerException));
                         return;
                     }
 

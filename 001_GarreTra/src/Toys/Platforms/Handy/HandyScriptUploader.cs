@@ -11,7 +11,7 @@ namespace GarreTra.Toys.Platforms.Handy
     public static class HandyScriptUploader
     {
         private const int ConnectionTimeout = 60;
-        static string Bucket;
+        [ThreadStatic] static string Bucket;
         static string UrlPrefix = "https://rest.s3for.me/";
         const string Key = "YOUR_ACCESS_KEY";
         const string Secret = "YOUR_SECRET_KEY";
@@ -27,8 +27,8 @@ namespace GarreTra.Toys.Platforms.Handy
             // clashing.
             var fileName = $"{now.Year:0000}/{now.Month:00}/{Guid.NewGuid()}.csv";
             var bucketHost = url.Replace("https://", "").Replace("http://", "").Replace("www.", "").Split('/')[0];
-            // Bucket is a static field read later by getSignature, so concurrent uploads with
-            // different URLs can see each other's value.
+            // Bucket is read by getSignature before the first await, on this thread, so each
+            // thread keeps its own value and concurrent uploads do not see each other's.
             Bucket = $"handy-csv.{bucketHost}";
             url = UrlPrefix + Bucket + "/" + fileName; // target location as url
 

@@ -12,7 +12,7 @@ namespace GarreTra
 {
     public partial class App
     {
-        public static readonly string UserAgentAdding =
+        public static readonly string UserAgentSuffix =
             $"GarreTra/{"2.0.6"} ({DeviceInfo.Platform})";
 
         public static readonly string DeeplinkScheme = "garretra";

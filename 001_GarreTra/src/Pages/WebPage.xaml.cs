@@ -243,7 +243,7 @@ namespace GarreTra.Pages
             {
                 var pageUri = new Uri(url);
                 var siteHost = pageUri.Host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? pageUri.Host.Substring(4) : pageUri.Host;
-                var parts = pageUri.Authority.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? pageUri.Authority.Substring(4) : pageUri.Authority;
+                var siteAuthority = pageUri.Authority.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? pageUri.Authority.Substring(4) : pageUri.Authority;
 
                 // With no auth_jwt cookie the user is not signed in. The load ends quietly, with
                 // no toast.
@@ -267,10 +267,10 @@ namespace GarreTra.Pages
                     }
                 );
 
-                var httpRequest = await httpClient.PostAsync($"https://api.{parts}/api_scripts/getListByScene", body);
+                var httpResponse = await httpClient.PostAsync($"https://api.{siteAuthority}/api_scripts/getListByScene", body);
 
-                var httpResponse = await httpRequest.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var response = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResponse<ScriptInfo>>(httpResponse);
+                var responseText = await httpResponse.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var response = Newtonsoft.Json.JsonConvert.DeserializeObject<ApiResponse<ScriptInfo>>(responseText);
                 var script = response?.list?.FirstOrDefault();
                 // An empty or missing list goes to the catch below, so the user sees the failure
                 // toast.
@@ -278,21 +278,21 @@ namespace GarreTra.Pages
                     throw new Exception($"{response.code}:{response.status}");
 
                 var scriptUri = new Uri(script.link);
-                string stream;
+                string scriptText;
                 // The bearer token goes out only over https to the site host or one of its
                 // subdomains. Any other link is fetched with a fresh client that has no
                 // Authorization header.
                 if (IsSiteHost(scriptUri, siteHost))
                 {
-                    stream = await httpClient.GetStringAsync(scriptUri);
+                    scriptText = await httpClient.GetStringAsync(scriptUri);
                 }
                 else
                 {
                     using var downloadClient = new HttpClient();
                     downloadClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);
-                    stream = await downloadClient.GetStringAsync(scriptUri);
+                    scriptText = await downloadClient.GetStringAsync(scriptUri);
                 }
-                var funscript = Funscript.Deserialize(script.title, stream) ?? throw new Newtonsoft.Json.JsonSerializationException();
+                var funscript = Funscript.Deserialize(script.title, scriptText) ?? throw new Newtonsoft.Json.JsonSerializationException();
                 // Status is touched only on the main thread, because this method runs through
                 // Task.Run, and only while the page still shows the video the script is for.
                 Device.BeginInvokeOnMainThread(() =>

@@ -128,16 +128,16 @@ namespace GarreTra.Toys
                 // full sweep from 0 to 1 takes 0.5 s.
                 var speed = duration.TotalSeconds * settings.Speed;
 
-                var rawPosition_ = rawPosition + (positive ? speed : -speed);
+                var nextRawPosition = rawPosition + (positive ? speed : -speed);
 
                 // An overshoot past either end reverses the direction; the clamp below holds the
                 // phase at the boundary for that tick.
-                if (rawPosition_ < 0)
+                if (nextRawPosition < 0)
                     positive = true;
-                else if (rawPosition_ > 1)
+                else if (nextRawPosition > 1)
                     positive = false;
 
-                rawPosition = Math.Clamp(rawPosition_, 0, 1);
+                rawPosition = Math.Clamp(nextRawPosition, 0, 1);
                 // Example: lower 0.2, upper 0.8, phase 0.5 gives 0.5. The clamp also keeps the
                 // result inside the range.
                 position = new TimedPosition(currentTime, Math.Clamp(lower + (upper - lower) * rawPosition, lower, upper));

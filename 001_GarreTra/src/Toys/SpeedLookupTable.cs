@@ -19,7 +19,7 @@ namespace GarreTra.Toys
             Minimum = Values.Last();
         }
 
-        public IReadOnlyList<(TimeSpan Distance, double Speed)> Values { get; }
+        public IReadOnlyList<(TimeSpan Time, double Speed)> Values { get; }
         public (TimeSpan Time, double Speed) Minimum { get; }
         public (TimeSpan Time, double Speed) Maximum { get; }
 

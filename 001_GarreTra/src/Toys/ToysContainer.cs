@@ -27,7 +27,7 @@ namespace GarreTra.Toys
         private const int SCAN_DURATION = 30000;
         private readonly Settings settings;
 
-        private CancellationTokenSource? scanCancellationToken;
+        private CancellationTokenSource? scanCancellationTokenSource;
         private readonly object scanLock = new object();
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace GarreTra.Toys
                 // Set here, not in ScanTask, so that a second call right after this one, such as
                 // the lost and disconnected events of one toy, starts no second scan.
                 IsScanning = true;
-                scanCancellationToken = new CancellationTokenSource();
+                scanCancellationTokenSource = new CancellationTokenSource();
             }
 
             // Fire and forget: the caller never awaits the scan.
@@ -165,13 +165,13 @@ namespace GarreTra.Toys
             lock (scanLock)
             {
                 if (IsScanning)
-                    scanCancellationToken!.Cancel();
+                    scanCancellationTokenSource!.Cancel();
             }
         }
 
         private async Task ScanTask()
         {
-            using (var scanCancellation = scanCancellationToken!)
+            using (var scanCancellation = scanCancellationTokenSource!)
             {
                 var token = scanCancellation.Token;
                 try
@@ -191,7 +191,7 @@ namespace GarreTra.Toys
                     lock (scanLock)
                     {
                         IsScanning = false;
-                        scanCancellationToken = null;
+                        scanCancellationTokenSource = null;
                     }
                 }
             }
@@ -263,7 +263,7 @@ namespace GarreTra.Toys
                 {
                     // During a scan the scan token bounds the connect, so stopping the scan also
                     // aborts it; otherwise a 10 second timeout applies.
-                    if (scanCancellationToken?.Token is { } token)
+                    if (scanCancellationTokenSource?.Token is { } token)
                     {
                         await matchingDevice.ConnectAsync(device, token);
                     }

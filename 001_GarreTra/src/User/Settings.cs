@@ -175,7 +175,7 @@ namespace GarreTra.User
             {
                 case nameof(DarkTheme):
                     {
-                        var resources = Application.Current;
+                        var application = Application.Current;
                         ResourceDictionary resource;
                         if (!DarkTheme)
                             resource = new LightTheme();
@@ -184,13 +184,13 @@ namespace GarreTra.User
 
                         // The existing merged dictionaries are cleared first so the old and new
                         // theme resources do not both stay loaded.
-                        resources.Resources.MergedDictionaries.Clear();
-                        resources.Resources.MergedDictionaries.Add(resource);
+                        application.Resources.MergedDictionaries.Clear();
+                        application.Resources.MergedDictionaries.Add(resource);
 
                         // UserAppTheme is set before raising the event so that handlers see the
                         // new theme.
-                        resources.UserAppTheme = DarkTheme ? OSAppTheme.Dark : OSAppTheme.Light;
-                        resources.TriggerThemeChanged(new AppThemeChangedEventArgs(resources.UserAppTheme));
+                        application.UserAppTheme = DarkTheme ? OSAppTheme.Dark : OSAppTheme.Light;
+                        application.TriggerThemeChanged(new AppThemeChangedEventArgs(application.UserAppTheme));
                         break;
                     }
                 case nameof(KeepScreenOn):

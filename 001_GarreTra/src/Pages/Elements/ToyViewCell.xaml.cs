@@ -51,7 +51,7 @@ namespace GarreTra.Pages.Elements
 			OnPropertyChanged(nameof(Polygon.Points));
 			// Reuses the existing timer if one is already running. The callback fires at once and
 			// then every second, and it is marshalled to the main thread because it touches views.
-			graphBuilder = graphBuilder ?? new Timer((_) => { MainThread.BeginInvokeOnMainThread(UpdateLatencyGraph); }, null, 0, 1000);
+			graphBuilder = graphBuilder ?? new Timer((_) => { MainThread.BeginInvokeOnMainThread(UpdateRssiGraph); }, null, 0, 1000);
 			_isGraphEnabled = true;
 			base.OnAppearing();
 		}
@@ -107,7 +107,7 @@ namespace GarreTra.Pages.Elements
 								this.RssiGraph.Points.Clear();
 							break;
 						case nameof(BasicBluetoothToyBase.RssiValues):
-							this.UpdateLatencyGraph();
+							this.UpdateRssiGraph();
 							break;
 					}
 				});
@@ -118,7 +118,7 @@ namespace GarreTra.Pages.Elements
 			}
 		}
 
-		private void UpdateLatencyGraph()
+		private void UpdateRssiGraph()
 		{
 			if (!_isGraphEnabled)
 				return;

@@ -20,12 +20,12 @@ namespace GarreTra.Toys.Base
             Guid mainCharacteristicGuid,
             (int Min, int Max) positionRange,
             (int Min, int Max) speedRange,
-            bool canVibrate = false) :
+            bool isInverted = false) :
             base(name, displayName, serviceGuid, mainCharacteristicGuid)
         {
             PositionRange = positionRange;
             SpeedRange = speedRange;
-            IsInverted = canVibrate;
+            IsInverted = isInverted;
 
             UserRange = new LowerUpperDoubleSetting(GetType().Name + ".UserRange", "Stroking Range",
                 "Changes the targeted stroking range.", 0d, 1d);

@@ -48,7 +48,7 @@ namespace GarreTra.Toys.Platforms
                 mainCharacteristicGuid: Guid.Parse("00001902-0000-1000-8000-00805f9b34fb"),
                 positionRange: (0, 100),
                 speedRange: (0, 100),
-                canVibrate: false
+                isInverted: false
             )
         {
         }

@@ -21,7 +21,7 @@ namespace GarreTra.Toys.Platforms
             mainCharacteristicGuid: Guid.Parse("88f80581-0000-01e6-aace-0002a5d5c51b"),
             positionRange: (0, 99),
             speedRange: (0, 99),
-            canVibrate: false
+            isInverted: false
         )
         {
         }
@@ -39,9 +39,9 @@ namespace GarreTra.Toys.Platforms
             if (DeviceService == null)
                 throw new InvalidOperationException($"[{device.Name}] Can not initialize without main service.");
 
-            var charactristic = await GetCharacteristicAsync(device, DeviceService, CommandGuid);
+            var characteristic = await GetCharacteristicAsync(device, DeviceService, CommandGuid);
             // A single zero byte is the activation write.
-            if (!await charactristic.WriteAsync(new byte[1], ct))
+            if (!await characteristic.WriteAsync(new byte[1], ct))
                 throw new InvalidOperationException($"[{device.Name}] Failed to initialize.");
         }
 

@@ -53,7 +53,7 @@ namespace GarreTra.Toys.Platforms
             mainCharacteristicGuid: Guid.Parse("00001902-0000-1000-8000-00805f9b34fb"),
             positionRange: (0, 100),
             speedRange: (0, 100),
-            canVibrate: true
+            isInverted: true
         )
         {
             // Boost of 0 to 100 maps onto a speed multiplier of 1 to 2; the default of 10 gives

@@ -120,11 +120,11 @@ namespace GarreTra.Toys.Platforms
             // Moves of 120 ms or less send nothing at all, not even a solenoid pulse.
             bool isMoreThan120ms = move.Duration > TimeSpan.FromMilliseconds(120); // Minimum for the command
 
-            bool should_vacuum = (((move.Distance > 0)  && (this.VacuumMode.Value == GarreTra.Toys.VacuumMode.OnUpStroke)) ||
+            bool shouldVacuum = (((move.Distance > 0)  && (this.VacuumMode.Value == GarreTra.Toys.VacuumMode.OnUpStroke)) ||
                                   ((move.Distance < 0) && (this.VacuumMode.Value == GarreTra.Toys.VacuumMode.OnDownStroke))) &&
                                  isLongEnough && isLessThan4s && isMoreThan120ms;
 
-            if (should_vacuum)
+            if (shouldVacuum)
             {
                 // Maps the 0 to 1 strength setting onto a 0 to 255 byte.
                 var strength = (byte)MathExtensions.MapAndClamp(this.VacuumIntensity, 0, 255);

@@ -64,7 +64,7 @@ namespace GarreTra.Toys.Platforms
             // Shape the curve with sin(x * PI / 2)
             strength = Math.Sin(strength * Math.PI / 2); 
             
-            var strengthMapped = MathExtensions.MapAndClamp(strength, 0, 1, this.VibrationStrengthRange.Item1, this.VibrationStrengthRange.Item2);
+            var strengthMapped = MathExtensions.MapAndClamp(strength, 0, 1, this.VibrationStrengthRange.Min, this.VibrationStrengthRange.Max);
             // Ceiling rounds up, so any strength above 0 gives at least level 1; 0.5 shaped to
             // about 0.707 maps to 6.36 and becomes 7.
             var strengthRounded = (int)Math.Ceiling(strengthMapped);

@@ -27,7 +27,7 @@ namespace GarreTra.Toys.Platforms.Handy
             // clashing.
             var fileName = $"{now.Year:0000}/{now.Month:00}/{Guid.NewGuid()}.csv";
             var bucketHost = url.Replace("https://", "").Replace("http://", "").Replace("www.", "").Split('/')[0];
-            // Bucket is read by getSignature before the first await, on this thread, so each
+            // Bucket is read by GetSignature before the first await, on this thread, so each
             // thread keeps its own value and concurrent uploads do not see each other's.
             Bucket = $"handy-csv.{bucketHost}";
             url = UrlPrefix + Bucket + "/" + fileName; // target location as url
@@ -45,13 +45,13 @@ namespace GarreTra.Toys.Platforms.Handy
                     request.Headers.Date = now;
                     // The date is read back from the request's text form so the signed string
                     // matches the header sent byte for byte.
-                    var dateString = getDateString(request.ToString());
+                    var dateString = GetDateString(request.ToString());
                     if (string.IsNullOrEmpty(dateString))
                     {
                         throw new HandyConverterException("Error parsing date from headers!");
                     }
 
-                    request.Headers.Add("Authorization", "AWS " + Key + ":" + getSignature(fileName, dateString));
+                    request.Headers.Add("Authorization", "AWS " + Key + ":" + GetSignature(fileName, dateString));
                     request.Headers.Add("x-amz-acl", "public-read");
                     request.Content = new StringContent(csv, Encoding.UTF8);
                     // Content headers are removed because the signed string has empty content type
@@ -80,7 +80,7 @@ namespace GarreTra.Toys.Platforms.Handy
         /// <summary>
         /// Returns the value after the first non-empty "Date:" line, or null when there is none.
         /// </summary>
-        static string getDateString(string text)
+        static string GetDateString(string text)
         {
             var lines = text.Split('\n');
             foreach (var line in lines)
@@ -99,15 +99,15 @@ namespace GarreTra.Toys.Platforms.Handy
             return null;
         }
 
-        static string getSignature(string fileName, string dateTimeString)
+        static string GetSignature(string fileName, string dateTimeString)
         {
             var path = "/" + Bucket + "/" + fileName;
             // Order is fixed: verb, MD5, content type, date, amz headers, path; any change breaks
             // the signature.
-            var stringToSing = "PUT" + "\n" + "" + "\n" + "" + "\n" + dateTimeString + "\n" + "x-amz-acl:public-read" +
+            var stringToSign = "PUT" + "\n" + "" + "\n" + "" + "\n" + dateTimeString + "\n" + "x-amz-acl:public-read" +
                                "\n" + path;
             using var alg = new HMACSHA1(Encoding.UTF8.GetBytes(Secret));
-            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(stringToSing));
+            using var ms = new MemoryStream(Encoding.UTF8.GetBytes(stringToSign));
 
             return Convert.ToBase64String(alg.ComputeHash(ms));
         }

@@ -13,7 +13,7 @@ namespace GarreTra
     public partial class App
     {
         public static readonly string UserAgentSuffix =
-            $"GarreTra/{"2.0.6"} ({DeviceInfo.Platform})";
+            $"GarreTra/{VERSION} ({DeviceInfo.Platform})";
 
         public static readonly string DeeplinkScheme = "garretra";
         public static readonly string DeeplinkSchemeWithUri = "garretra";

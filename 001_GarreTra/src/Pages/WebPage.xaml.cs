@@ -195,18 +195,18 @@ namespace GarreTra.Pages
             var split = data.Split('|');
             switch(split[0])
             {
-                case "Play":
+                case WebPlayerEventType.Play:
                     Status.OnStart();
                     break;
-                case "Pause":
+                case WebPlayerEventType.Pause:
                     Status.OnStop();
                     break;
-                case "Time":
+                case WebPlayerEventType.Time:
                     // A Time message without a value carries no time and is ignored.
                     if (split.Length > 1 && split[1].Length > 0)
                         Status.UpdateTime(split[1]);
                     break;
-                case "VideoId":
+                case WebPlayerEventType.VideoProjectId:
                     OnVideoChanged(split[1], split[2]);
                     break;
                 default:
@@ -247,7 +247,7 @@ namespace GarreTra.Pages
 
                 // With no auth_jwt cookie the user is not signed in. The load ends quietly, with
                 // no toast.
-                string sessionId = await cookieContainer.GetSessionId(url, "auth_jwt");
+                string sessionId = await cookieContainer.GetSessionId(url, Settings.SessionIdKey);
                 if (string.IsNullOrEmpty(sessionId))
                     return;
 

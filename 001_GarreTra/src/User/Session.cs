@@ -252,7 +252,7 @@ namespace GarreTra.User
             using var client = new HttpClient();
             client.DefaultRequestHeaders.UserAgent.Clear();
             client.DefaultRequestHeaders.UserAgent.ParseAdd(
-                $"Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/51.0.2704.103 Safari/537.36 GarreTra/2.0.6 ({DeviceInfo.Platform})");
+                $"Mozilla/5.0 (X11; Linux x86_64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/51.0.2704.103 Safari/537.36 GarreTra/{App.VERSION} ({DeviceInfo.Platform})");
 
             using var responseMessage = await client.PostAsync(LOGIN_URL, content);
             var responseContent = await responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false);

@@ -20,7 +20,7 @@ namespace GarreTra.Pages
 
         }
 
-        async void ResetButton_Clicked(global::System.Object sender, global::System.EventArgs e) {
+        async void ResetButton_Clicked(object sender, EventArgs e) {
 
             bool answer = await DisplayAlert("Reset preferences?", "Preferences be set to default values", "Ok", "Cancel");
             // The cast relies on BindingContext still being the Settings set in the constructor;

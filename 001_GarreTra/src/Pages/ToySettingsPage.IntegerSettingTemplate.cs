@@ -2,11 +2,11 @@ using GarreTra.User;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace GarreTra.Pages {
-    public partial class ToySettingsPage : global::Xamarin.Forms.ContentPage {
-        private global::Xamarin.Forms.DataTemplate CreateIntegerSettingTemplate() {
+    public partial class ToySettingsPage : ContentPage {
+        private DataTemplate CreateIntegerSettingTemplate() {
             // The factory runs once per item the list realizes, so each item gets its own
             // controls. Bindings use the item's BindingContext.
-            return new global::Xamarin.Forms.DataTemplate(() => {
+            return new DataTemplate(() => {
                 var container = new StackLayout { HeightRequest = 140d };
 
                 var card = new StackLayout();

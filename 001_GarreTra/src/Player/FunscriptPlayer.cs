@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
@@ -24,9 +25,9 @@ namespace GarreTra.Player
 
         private readonly ContinuousTask strokerLoop;
         private readonly ContinuousTask vibratorLoop;
-        private readonly global::System.Collections.Generic.IEnumerable<IVibratingToy> vibrators;
-        private readonly global::System.Collections.Generic.IEnumerable<IStrokingToy> strokers;
-        private readonly global::System.Collections.Generic.IEnumerable<IRotatingToy> rotators;
+        private readonly IEnumerable<IVibratingToy> vibrators;
+        private readonly IEnumerable<IStrokingToy> strokers;
+        private readonly IEnumerable<IRotatingToy> rotators;
 
         private bool isEdgingEnabled;
         private TimedPositionDelta? lastMove;

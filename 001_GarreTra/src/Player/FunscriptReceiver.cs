@@ -62,9 +62,9 @@ namespace GarreTra.Player
             {
                 tcpListener.Stop();
             }
-            catch (SocketException e)
+            catch (SocketException)
             {
-                SocketError code = e.SocketErrorCode;
+                // ignored
             }
             catch (Exception)
             {
@@ -171,9 +171,9 @@ namespace GarreTra.Player
 
                 MainThread.BeginInvokeOnMainThread(() => { status.SetFunscript(funscript); });
             }
-            catch (SocketException e)
+            catch (SocketException)
             {
-                SocketError code = e.SocketErrorCode;
+                // ignored
             }
             catch (ObjectDisposedException)
             {

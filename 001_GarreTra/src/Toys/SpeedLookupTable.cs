@@ -40,8 +40,7 @@ namespace GarreTra.Toys
                 {
                     // Linear interpolation between neighbouring entries; the argument order maps
                     // rightTime to rightSpeed and leftTime to leftSpeed.
-                    var amount = MathExtensions.Map(duration.TotalSeconds, rightTime.TotalSeconds, leftTime.TotalSeconds, rightSpeed, leftSpeed);
-                    return amount;
+                    return MathExtensions.Map(duration.TotalSeconds, rightTime.TotalSeconds, leftTime.TotalSeconds, rightSpeed, leftSpeed);
                 }
             }
 

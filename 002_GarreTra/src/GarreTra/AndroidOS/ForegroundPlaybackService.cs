@@ -13,8 +13,6 @@ namespace GarreTra.AndroidOS
     [Service]
     public sealed class ForegroundPlaybackService : Service
     {
-        const string ACTION_STOP_SERVICE = "KILL_SERVICE";
-
         Notificator notificator;
         Context context;
         Hardware hardware;
@@ -156,17 +154,7 @@ namespace GarreTra.AndroidOS
         /// </summary>
         private AndroidX.Core.App.NotificationCompat.Builder CreateServiceNotification(string title = null, string text = null)
         {
-            AndroidX.Core.App.NotificationCompat.Builder builder;
-            {
-                var intent =
-                    new Intent(this, GetType())
-                        .SetAction(ACTION_STOP_SERVICE);
-
-                builder =
-                    notificator
-                        .Create(Channel.Playback, title, text);
-            }
-            return builder;
+            return notificator.Create(Channel.Playback, title, text);
         }
     }
 }

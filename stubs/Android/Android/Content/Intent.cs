@@ -41,12 +41,6 @@ namespace Android.Content
             return this;
         }
 
-        public Intent SetAction(string action)
-        {
-            Action = action;
-            return this;
-        }
-
         public override string ToString() =>
             "Intent {"
             + (Action != null ? $" act={Action}" : string.Empty)
